@@ -9,6 +9,11 @@ namespace ObneLio
     // =====================================================================
     // CODE CHECKER - static IEC 61131-3 program analysis.
     // =====================================================================
+    // Ascending order matters: findings are sorted by descending severity, Error first.
+    internal enum CcSeverity { Info, Warning, Error }
+
+    internal enum CcRefKind { Local, Global, GlobalCall, TimerCall, Absolute, Number, Goto }
+
     internal sealed class CcFinding
     {
         /// <summary>
