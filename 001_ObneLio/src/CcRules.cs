@@ -428,7 +428,7 @@ namespace ObneLio
 
                 R("block.know_how_protected", "info", "Know-how protected blocks/types cannot be checked.", "{}",
                     c => { if (c.Block.KnowHow) c.ReportBlock("Know-how protected: code not checked.", "Check it with the protection password in TIA, or ignore."); },
-                    c => { foreach (var t in c.Project.Types.Where(t => t.KnowHow)) c.Report(t.Name, "UDT", t.Folder, "Know-how protected: not checked."); }),
+                    c => { foreach (var t in c.Project.Types.Where(t => t.KnowHow)) c.Report(t.Name, "UDT", t.Folder, "Know-how protected: not checked.", null); }),
 
                 R("block.non_optimized", "warning", "Blocks with standard (non-optimized) block access.", @"{ ""kinds"": [""OB"", ""FB"", ""FC"", ""GlobalDB""] }",
                     c => { if (c.KindOk && c.Block.Optimized == false) c.ReportBlock("Standard (non-optimized) block access.", "Enable 'Optimized block access' unless absolute access is really needed."); }),

@@ -230,9 +230,9 @@ namespace ObneLio
         }
 
         public void ReportBlock(string message, string suggestion, int? line = null, int? network = null,
-                                string member = null, CcSeverity? severity = null)
+                                string ident = null, CcSeverity? severity = null)
         {
-            Report(Block.Name, Block.Kind, Block.Folder, message, suggestion, line, network, member, severity);
+            Report(Block.Name, Block.Kind, Block.Folder, message, suggestion, line, network, ident, severity);
         }
 
         public void ReportRef(CcRef r, string message, string suggestion, CcSeverity? severity = null)
