@@ -183,6 +183,7 @@ namespace ObneLio
                         b.Refs.Add(new CcRef { Kind = CcRefKind.Local, Name = t.Text, Text = "#" + t.Text, Line = t.Line });
                         break;
                     case SclTok.Quoted:
+                        if (prev != null && prev.IsSym(".")) break; // quoted member name, not a global
                         if (next != null && next.IsSym("(")) { b.Refs.Add(new CcRef { Kind = CcRefKind.GlobalCall, Name = t.Text, Text = "\"" + t.Text + "\"(...)", Line = t.Line }); break; }
                         // "Timer".TON( is only recognised as a timer call when exactly Quoted,
                         // '.', a timer method and '(' follow in a row. Any other "Data".x is
