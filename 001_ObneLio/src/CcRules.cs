@@ -399,7 +399,7 @@ namespace ObneLio
                             foreach (var b in g)
                                 c.Report(b.Name, b.Kind, b.Folder, "Code is identical to " + string.Join(", ", g.Where(x => x != b).Select(x => x.Name)) + ".",
                                     "Keep one block and call it (parameterized FB/FC) instead of copies.");
-                    }, projectAlways: true),
+                    }, projectAlways: true, code: true),
 
                 R("size.block", "warning", "Blocks above a size limit: SCL code lines (non-empty, without comments) or LAD/FBD networks.",
                     @"{ ""max_scl_lines"": 300, ""max_networks"": 30 }",
