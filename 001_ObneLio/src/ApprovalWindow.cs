@@ -142,7 +142,7 @@ namespace ObneLio
             FormClosing += (s, e) => { };
         }
 
-        static Control Box(string title, string text)
+        static System.Windows.Forms.Control Box(string title, string text)
         {
             return new GroupBox
             {

@@ -6,6 +6,17 @@ using System.Text.RegularExpressions;
 
 namespace ObneLio
 {
+    internal enum ToolSupport { Full, Partial, NotAvailable }
+
+    /// <summary>
+    /// The feature and partial-support table of this build. TIA Portal V21 offers every feature the
+    /// tools use, so nothing is registered.
+    /// </summary>
+    internal static class ToolAvailabilityTable
+    {
+        public static void Fill() { }
+    }
+
     /// <summary>Raised when an Openness feature is not available in this TIA Portal version.</summary>
     internal sealed class TiaFeatureNotAvailableException : NotSupportedException
     {

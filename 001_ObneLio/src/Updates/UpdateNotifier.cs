@@ -23,7 +23,7 @@ namespace ObneLio.Updates
             get
             {
                 return _checker ?? (_checker = new UpdateChecker(
-                    current: AppInfo.ShortVersion,
+                    currentVersion: AppInfo.ShortVersion,
                     log: Log.Write));
             }
         }

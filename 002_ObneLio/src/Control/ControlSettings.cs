@@ -24,8 +24,8 @@ namespace ObneLio.Control
             s = s ?? new ControlSettings();
             // A saved pre-rename path (old-named TIAMCP.exe) is healed too, not just an empty one (LegacyNames.md §5).
             if (string.IsNullOrWhiteSpace(s.ServerExe) || !File.Exists(s.ServerExe) || LegacyNames.IsOldServerExe(s.ServerExe)) s.ServerExe = DefaultServerExe();
-            // Out-of-range ports (0, negatives, above 65535) reset to the default 8765.
-            if (s.Port <= 0 || s.Port > 65535) s.Port = 8765;
+            // Ports outside the form's range 1024 to 65535 reset to the default 8765.
+            if (s.Port < 1024 || s.Port > 65535) s.Port = 8765;
             return s;
         }
 

@@ -231,7 +231,7 @@ namespace ObneLio.Control
             {
                 // If evaluation throws, only the summary line is changed. The lists keep whatever
                 // they showed before.
-                state = LicenseManager.Evaluate(DateTime.UtcNow);
+                state = LicenseManager.Evaluate(DateTime.UtcNow, false);
             }
             catch (Exception ex)
             {
@@ -1074,7 +1074,7 @@ namespace ObneLio.Control
         /// current contents.
         /// </summary>
         static ObneLio.Governance.ChangeSets.ChangeSetManager ChangeStore =>
-            new ObneLio.Governance.ChangeSets.ChangeSetManager(ChangesDir);
+            new ObneLio.Governance.ChangeSets.ChangeSetManager(ChangesDir, null);
 
         /// <summary>
         /// Rebuilds the change set list from disk, applies the status filter, and restores the
@@ -2136,7 +2136,7 @@ namespace ObneLio.Control
         }
 
         /// <summary>Runtime expansion: preset -> groups, '*' -> all, core -> always.</summary>
-        static HashSet<string> ExpandProfile(string profile)
+        internal static HashSet<string> ExpandProfile(string profile)
         {
             var result = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // An empty or whitespace profile means all groups.
@@ -2661,7 +2661,7 @@ namespace ObneLio.Control
 
         // ---------- data ----------
 
-        static readonly (string Name, string Description)[] Groups =
+        internal static readonly (string Name, string Description)[] Groups =
         {
             ("core", "always on: connect/open/save, blocks, compile, tags, tia_profile"),
             ("program", "program export/import, block details, LAD/FBD, watch tables, bulk tags, software units"),
@@ -2683,7 +2683,7 @@ namespace ObneLio.Control
         /// Keys are matched without regard to case, like all profile lookups. "all" is built from
         /// Groups, so a new group joins it automatically.
         /// </summary>
-        static readonly Dictionary<string, string[]> Presets =
+        internal static readonly Dictionary<string, string[]> Presets =
             new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase)
             {
                 ["plc"] = new[] { "core", "program", "analysis", "alarms", "project" },

@@ -8,6 +8,8 @@ namespace ObneLio.Licensing
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
 
+    internal enum LicenseTier { Free, Standard, Pro, Trial }
+
     /// <summary>Tier definitions and the module map.</summary>
     internal static class LicenseTiers
     {

@@ -20,6 +20,15 @@ namespace ObneLio.Governance.ChangeSets
         public DateTime ExpiresUtc;
     }
 
+    /// <summary>The window that asks the user to approve or reject a request.</summary>
+    internal interface IApprovalPrompt
+    {
+        bool IsAvailable(out string why);
+        /// <summary>decide returns an error text, or null when the decision was accepted.</summary>
+        void Show(ApprovalRequest request, Func<ApprovalDecision, string> decide);
+        void Dismiss(string id);
+    }
+
     internal sealed class ApprovalDecision
     {
         public bool Approved;

@@ -4,6 +4,20 @@ using Newtonsoft.Json.Linq;
 
 namespace ObneLio.Governance.ChangeSets
 {
+    /// <summary>Reads, removes and restores project objects for change sets and rollback.</summary>
+    internal interface IProjectAccess
+    {
+        SnapshotState Read(SnapshotTarget target);
+        void Remove(ChangeObject o);
+        void Restore(ChangeObject o, string restoreXml, string diffText);
+    }
+
+    /// <summary>Optional: the objects of a PLC, to find what a call created or deleted.</summary>
+    internal interface IProjectInventory
+    {
+        IEnumerable<SnapshotTarget> Inventory(string plc);
+    }
+
     internal sealed class SnapshotState
     {
         public bool Exists;
