@@ -1,0 +1,1 @@
+qcSlniT5TfvNQ6F4K5CswphvxyvCXdYSQXW/UhEbAgCTp5JSaE2mgzRY4q/+57l1T1lNfZu9jbFEwrxUfoNJdg==
