@@ -255,11 +255,7 @@ namespace ObneLio.Licensing
       if (onlyIfLonger)
       {
         var cur = LicenseManager.Evaluate(nowUtc, false);
-        // A null ValidUntilUtc on the current license means perpetual, which no refresh can
-        // extend.
-        if (cur.Source == "license" && cur.License != null && cur.License.LicenseId == c.Data.LicenseId &&
-            (!cur.ValidUntilUtc.HasValue || c.Data.ValidUntilUtc <= cur.ValidUntilUtc) &&
-            cur.Tier.ToString() == c.Data.Tier)
+        if (NoNewer(cur, c.Data))
         {
           res.Note = "no newer license (still valid until " + (cur.License.Expires ?? "perpetual") + ")";
           return res;
@@ -268,6 +264,16 @@ namespace ObneLio.Licensing
       LicenseManager.Install(text, nowUtc);
       res.Installed = true;
       return res;
+    }
+
+    // The offered license is the installed one with no later expiry and the same tier.
+    internal static bool NoNewer(LicenseState cur, LicenseData offered)
+    {
+      // A null ValidUntilUtc on the current license means perpetual, which no refresh can
+      // extend.
+      return cur.Source == "license" && cur.License != null && cur.License.LicenseId == offered.LicenseId &&
+          (!cur.ValidUntilUtc.HasValue || offered.ValidUntilUtc <= cur.ValidUntilUtc) &&
+          string.Equals(cur.Tier.ToString(), offered.Tier, StringComparison.OrdinalIgnoreCase);
     }
 
     private static JObject Post(string server, string path, string key)

@@ -385,10 +385,11 @@ namespace ObneLio.Licensing
         /// <summary>ECDSA-SHA256 verification, raw r||s 64-byte format.</summary>
         public static bool VerifySignature(byte[] payload, byte[] signature, byte[] publicKeyBlob)
         {
+            ECParameters p = default(ECParameters);
             try
             {
                 // A private blob is accepted; D is cleared so that only the public point is used.
-                var p = EcBlob.ToParameters(publicKeyBlob);
+                p = EcBlob.ToParameters(publicKeyBlob);
                 p.D = null;
                 // VerifyData expects the fixed 64-byte r||s form, not DER; a signature of the
                 // wrong length simply fails.
@@ -396,6 +397,28 @@ namespace ObneLio.Licensing
                     return ecdsa.VerifyData(payload, signature, HashAlgorithmName.SHA256);
             }
             catch (CryptographicException) { return false; }
+            catch (ArgumentException) { return false; }
+            // Mono has no ECDsa for explicit parameters; the same check runs through BouncyCastle there.
+            catch (NotImplementedException) { return VerifyWithBouncyCastle(payload, signature, p.Q); }
+        }
+
+        /// <summary>ECDSA P-256 over SHA-256 of the payload with the point Q, signature r||s of 64 bytes.</summary>
+        private static bool VerifyWithBouncyCastle(byte[] payload, byte[] signature, ECPoint q)
+        {
+            if (signature == null || signature.Length != 64) return false;
+            try
+            {
+                var curve = Org.BouncyCastle.Asn1.Nist.NistNamedCurves.GetByName("P-256");
+                var key = new Org.BouncyCastle.Crypto.Parameters.ECPublicKeyParameters(
+                    curve.Curve.CreatePoint(new Org.BouncyCastle.Math.BigInteger(1, q.X), new Org.BouncyCastle.Math.BigInteger(1, q.Y)),
+                    new Org.BouncyCastle.Crypto.Parameters.ECDomainParameters(curve));
+                var signer = new Org.BouncyCastle.Crypto.Signers.ECDsaSigner();
+                signer.Init(false, key);
+                byte[] hash;
+                using (var sha = SHA256.Create()) hash = sha.ComputeHash(payload);
+                return signer.VerifySignature(hash, new Org.BouncyCastle.Math.BigInteger(1, signature, 0, 32),
+                    new Org.BouncyCastle.Math.BigInteger(1, signature, 32, 32));
+            }
             catch (ArgumentException) { return false; }
         }
 
