@@ -25,6 +25,11 @@ namespace ObneLio
             // until Log.Init has run.
             try { legacyFolderMigration = LegacyNames.MigrateDataFolders(DateTime.Now); }
             catch (Exception e) { legacyMessages.Add("Data folder migration failed: " + e.Message); }
+            // The old trial state (also what the migration brought over) goes; the registry only
+            // when the licence folder is not overridden, as for the trial clock.
+            foreach (string removed in Licensing.LegacyTrial.Cleanup(Licensing.LicensePaths.LicenseDir,
+                string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("OBNELIO_LICENSE_DIR"))))
+                legacyMessages.Add("Removed the demo trial state of an earlier version: " + removed);
             Log.Init();
             Log.Write("ObneLio " + AppInfo.Version + " starting, PID " + System.Diagnostics.Process.GetCurrentProcess().Id);
             foreach (string message in legacyMessages) Log.Write(message);
