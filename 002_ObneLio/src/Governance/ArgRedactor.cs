@@ -122,7 +122,7 @@ namespace ObneLio.Governance
 
         // secret values that appear in plain text (ObneLio's own tokens, Bearer headers, private keys, API keys)
         private static readonly Regex SecretValue = new Regex(
-            @"(\btmcp_[A-Za-z0-9_\-]{8,}|\bTMCP-[A-Z0-9\-]{8,}|-----BEGIN [A-Z ]*PRIVATE KEY-----|\bBearer\s+[A-Za-z0-9\-_\.=]{8,}|\bsk-[A-Za-z0-9\-_]{16,})",
+            @"(\btmcp_[A-Za-z0-9_\-]{8,}|\bTMCP-[A-Z0-9\-]{8,}|-----BEGIN [A-Z ]*PRIVATE KEY-----[\s\S]*?(?:-----END [A-Z ]*PRIVATE KEY-----|$)|\bBearer\s+[A-Za-z0-9\-_\.=]{8,}|\bsk-[A-Za-z0-9\-_]{16,})",
             RegexOptions.CultureInvariant);
     }
 }

@@ -77,8 +77,8 @@ namespace ObneLio.Governance.Diff {
                 // several are joined with single spaces in source order.
                 if (t.StartsWith("{") && section == null && structPath.Count == 0)
                     unit.BlockAttributes = (unit.BlockAttributes == null ? "" : unit.BlockAttributes + " ") + t;
-                else if (t.StartsWith("VERSION", StringComparison.OrdinalIgnoreCase)) unit.Version = AfterColon(t);
-                else if (t.StartsWith("TITLE", StringComparison.OrdinalIgnoreCase)) unit.Title = t.Substring(t.IndexOf('=') + 1).Trim();
+                else if (section == null && t.StartsWith("VERSION", StringComparison.OrdinalIgnoreCase)) unit.Version = AfterColon(t);
+                else if (section == null && t.StartsWith("TITLE", StringComparison.OrdinalIgnoreCase)) unit.Title = t.Substring(t.IndexOf('=') + 1).Trim();
                 else if (t.Equals("BEGIN", StringComparison.OrdinalIgnoreCase)) { inCode = true; isDb = unit.Kind == "DATA_BLOCK"; unit.BodyStartLine = i + 2; section = null; }
                 else if (Regex.IsMatch(t, @"^END_VAR\b", RegexOptions.IgnoreCase)) section = null;
                 else {
