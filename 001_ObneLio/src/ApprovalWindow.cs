@@ -167,7 +167,10 @@ namespace ObneLio
             // Guards against a second approval once a decision has been accepted. _decided is set
             // only after _decide returns null.
             if (_decided) return;
-            var now = NativeInput.Now();
+            long now;
+            // Without the kernel tick count (Mono) no input can be proven physical: fail closed.
+            try { now = NativeInput.Now(); }
+            catch (Exception ex) { _status.Text = "Input check unavailable (" + ex.Message + "): approval is not possible."; return; }
             var rect = _approve.RectangleToScreen(_approve.ClientRectangle);
             // The click counts only if a non-injected left-button event happened within
             // PhysicalWindowMs of this handler and its screen point lies inside the button. For
@@ -299,6 +302,71 @@ namespace ObneLio
                 else _lastPhysicalKey = 0;
             }
             return NativeInput.CallNextHookEx(IntPtr.Zero, code, wParam, lParam);
+        }
+    }
+
+    /// <summary>Shows the approval windows on one STA UI thread of their own, one window per request id.</summary>
+    internal sealed class ApprovalWindowPrompt : IApprovalPrompt
+    {
+        readonly System.Collections.Generic.Dictionary<string, ApprovalForm> _forms =
+            new System.Collections.Generic.Dictionary<string, ApprovalForm>(StringComparer.OrdinalIgnoreCase);   // UI thread only
+        readonly object _start = new object();
+        System.Windows.Forms.Control _ui;
+        string _uiError;
+
+        public bool IsAvailable(out string why)
+        {
+            why = Environment.OSVersion.Platform == PlatformID.Unix
+                ? (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")) ? "there is no desktop (DISPLAY is not set)" : null)
+                : (Environment.UserInteractive ? null : "the server does not run on an interactive desktop");
+            if (why == null) { lock (_start) if (_ui == null && _uiError == null) StartUi(); why = _uiError; }
+            return why == null;
+        }
+
+        void StartUi()
+        {
+            var ready = new System.Threading.ManualResetEvent(false);
+            var t = new System.Threading.Thread(() =>
+            {
+                try { var c = new System.Windows.Forms.Control(); c.CreateControl(); _ = c.Handle; _ui = c; }
+                catch (Exception e) { _uiError = "the approval window cannot start: " + e.Message; }
+                ready.Set();
+                if (_ui != null) Application.Run();
+            }) { Name = "Approval window", IsBackground = true };
+            t.SetApartmentState(System.Threading.ApartmentState.STA);
+            t.Start();
+            ready.WaitOne();
+        }
+
+        void OnUi(Action a)
+        {
+            string why;
+            if (!IsAvailable(out why)) throw new InvalidOperationException(why);
+            _ui.BeginInvoke((MethodInvoker)(() => { try { a(); } catch (Exception e) { Log.Write("Approval window: " + e.Message); } }));
+        }
+
+        public void Show(ApprovalRequest req, Func<ApprovalDecision, string> decide)
+        {
+            OnUi(() =>
+            {
+                var f = new ApprovalForm(req, decide);
+                f.FormClosed += (s, e) => { ApprovalForm cur; if (_forms.TryGetValue(req.Id, out cur) && cur == f) _forms.Remove(req.Id); };
+                _forms[req.Id] = f;
+                f.Show();
+                f.Activate();
+            });
+        }
+
+        public void Dismiss(string id)
+        {
+            OnUi(() =>
+            {
+                ApprovalForm f;
+                if (!_forms.TryGetValue(id, out f)) return;
+                _forms.Remove(id);
+                f.DismissedByServer = true;
+                f.Close();
+            });
         }
     }
 

@@ -44,7 +44,7 @@ namespace ObneLio
             ChangeSetManager.ErrorSink = Log.Write;
             _changes = new ChangeSetManager(ChangeSetManager.DefaultDir, null);
             try { _changes.RecoverStale(); } catch (Exception e) { Log.Write("Change sets: recovery failed: " + e.Message); }
-            _approvals = new ApprovalManager(_changes, null);
+            _approvals = new ApprovalManager(_changes, Environment.GetEnvironmentVariable("OBNELIO_APPROVAL_UI") == "0" ? null : new ApprovalWindowPrompt());
             _approvals.Execute = ExecuteApproved;
             PolicyEngine.ApprovalGate = _approvals;
             _groups = MainForm.ExpandProfile(Environment.GetEnvironmentVariable("OBNELIO_PROFILE"));
