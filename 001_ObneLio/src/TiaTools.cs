@@ -49,11 +49,12 @@ namespace ObneLio
             PolicyEngine.ApprovalGate = _approvals;
             _groups = MainForm.ExpandProfile(Environment.GetEnvironmentVariable("OBNELIO_PROFILE"));
             AddCoreTools();
+            AddGovernanceTools();
             StartLicenseRefresh();
         }
 
-        /// <summary>Approved calls run on the Openness thread through this.</summary>
-        public void AttachWorker(Func<Func<ToolOutcome>, Task<ToolOutcome>> post) { _approvals.Post = post; }
+        /// <summary>Approved calls (and rollbacks asked for over the change pipe) run on the Openness thread through this; starts the change pipe.</summary>
+        public void AttachWorker(Func<Func<ToolOutcome>, Task<ToolOutcome>> post) { _approvals.Post = post; StartChangePipe(); }
 
         public void Shutdown()
         {
