@@ -44,17 +44,18 @@ namespace ObneLio
             ChangeSetManager.ErrorSink = Log.Write;
             _changes = new ChangeSetManager(ChangeSetManager.DefaultDir, null);
             try { _changes.RecoverStale(); } catch (Exception e) { Log.Write("Change sets: recovery failed: " + e.Message); }
-            _approvals = new ApprovalManager(_changes, null);
+            _approvals = new ApprovalManager(_changes, Environment.GetEnvironmentVariable("OBNELIO_APPROVAL_UI") == "0" ? null : new ApprovalWindowPrompt());
             _approvals.Execute = ExecuteApproved;
             PolicyEngine.ApprovalGate = _approvals;
             _groups = MainForm.ExpandProfile(Environment.GetEnvironmentVariable("OBNELIO_PROFILE"));
             AddCoreTools();
             AddLicenseTools();
+            AddGovernanceTools();
             StartLicenseRefresh();
         }
 
-        /// <summary>Approved calls run on the Openness thread through this.</summary>
-        public void AttachWorker(Func<Func<ToolOutcome>, Task<ToolOutcome>> post) { _approvals.Post = post; }
+        /// <summary>Approved calls (and rollbacks asked for over the change pipe) run on the Openness thread through this; starts the change pipe.</summary>
+        public void AttachWorker(Func<Func<ToolOutcome>, Task<ToolOutcome>> post) { _approvals.Post = post; StartChangePipe(); }
 
         public void Shutdown()
         {
