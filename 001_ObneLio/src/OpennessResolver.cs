@@ -105,8 +105,11 @@ namespace ObneLio
             if (Directory.Exists(fallback)) return fallback;
             // Reached only when the environment variable, the registry and the default folder all
             // fail.
-            throw new DirectoryNotFoundException(TiaBuild.ProductName + " Openness (PublicAPI) not found. Set TIA_PUBLICAPI_DIR.");
+            throw new DirectoryNotFoundException(NotFoundMessage);
         }
+
+        /// <summary>Why Openness cannot be used: no PublicAPI folder was found.</summary>
+        internal static string NotFoundMessage { get { return TiaBuild.ProductName + " Openness (PublicAPI) not found. Set TIA_PUBLICAPI_DIR."; } }
 
         /// <summary>
         /// Enumerates the subkeys of HKLM\SOFTWARE\Siemens\Automation\Openness, highest version

@@ -42,13 +42,14 @@ namespace ObneLio
             Audit = new AuditLog(AuditLog.DefaultDir);
             AuditLog.ErrorSink = Log.Write;
             ChangeSetManager.ErrorSink = Log.Write;
-            _changes = new ChangeSetManager(ChangeSetManager.DefaultDir, null);
+            _changes = new ChangeSetManager(ChangeSetManager.DefaultDir, new ProjectAccess(this));
             try { _changes.RecoverStale(); } catch (Exception e) { Log.Write("Change sets: recovery failed: " + e.Message); }
             _approvals = new ApprovalManager(_changes, null);
             _approvals.Execute = ExecuteApproved;
             PolicyEngine.ApprovalGate = _approvals;
             _groups = MainForm.ExpandProfile(Environment.GetEnvironmentVariable("OBNELIO_PROFILE"));
             AddCoreTools();
+            AddProjectTools();
             StartLicenseRefresh();
         }
 
@@ -57,6 +58,7 @@ namespace ObneLio
 
         public void Shutdown()
         {
+            if (_openness != null) CloseOpenness();
             _approvals.ExpireOld();
         }
 
@@ -105,6 +107,7 @@ namespace ObneLio
         public ToolOutcome CallGoverned(string name, JObject args, AuditRecord rec)
         {
             args = args ?? new JObject();
+            ReadSourceFile(name, args);
             ToolDef def;
             if (name == null || !_defs.TryGetValue(name, out def))
                 return new ToolOutcome { IsError = true, Text = ToolAvailability.UnknownToolMessage(name, TiaBuild.Major) };
@@ -141,6 +144,7 @@ namespace ObneLio
                 ? _changes.Begin(ChangeSetManager.SessionKey(rec.Client, rec.Transport), rec.Client, rec.Transport, ProjectPath, name, kind, args, rec)
                 : null;
             var outcome = new ToolOutcome();
+            _call = rec;
             try { outcome.Text = Render(def.Handler(args)); }
             catch (Exception e)
             {
@@ -200,9 +204,11 @@ namespace ObneLio
         }
 
         /// <summary>What the demo check knows about the open project.</summary>
-        private ProjectFacts OpenProjectFacts()
+        internal ProjectFacts OpenProjectFacts()
         {
-            return new ProjectFacts { ProjectPath = ProjectPath };
+            var f = new ProjectFacts { ProjectPath = ProjectPath };
+            if (ProjectPath != null) Openness(s => { s.Facts(f); return f; });
+            return f;
         }
 
         private void StartLicenseRefresh()
