@@ -6,6 +6,10 @@ using Newtonsoft.Json.Linq;
 
 namespace ObneLio.PlantModels
 {
+    /// <summary>How an output reaches the PLC: Number as double, Bool as bool, Raw as int;
+    /// Internal and Silent outputs stay on the bus.</summary>
+    internal enum OutKind { Number, Bool, Raw, Internal, Silent }
+
     /// <summary>
     /// One signal-flow block. The contract is deliberately small:
     /// Configure parses parameters and wires (engine side),

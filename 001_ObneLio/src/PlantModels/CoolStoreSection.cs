@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using Newtonsoft.Json.Linq;
-using static Kv;
+using static ObneLio.PlantModels.Kv;
 
 namespace ObneLio.PlantModels {
     /// <summary>

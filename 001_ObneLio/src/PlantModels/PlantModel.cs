@@ -6,6 +6,17 @@ using Newtonsoft.Json.Linq;
 
 namespace ObneLio.PlantModels
 {
+    /// <summary>What a cycle hook needs of a plant: PLC outputs in, PLC inputs out, signals.</summary>
+    internal interface IPlantModel
+    {
+        double TimeMs { get; }
+        IReadOnlyCollection<string> PlcOutputs { get; }
+        IReadOnlyCollection<string> PlcInputs { get; }
+        IDictionary<string, object> Step(IReadOnlyDictionary<string, object> plcOutputs, double dtMs);
+        IDictionary<string, double> Signals();
+        bool TryGetSignal(string name, out double value);
+    }
+
     /// <summary>
     /// Construction validates the wiring: duplicate block names and two producers of one
     /// signal are rejected.

@@ -5,6 +5,15 @@ using System.Linq;
 
 namespace ObneLio.PlantModels
 {
+    /// <summary>Single-tag access to the PLC.</summary>
+    internal interface IPlcIo { object Read(string tag); void Write(string tag, object value); }
+
+    /// <summary>Optional batch access of an <see cref="IPlcIo"/>: one call for many tags, values in tag order.</summary>
+    internal interface IPlcBatchIo { object[] ReadMany(IList<string> tags); void WriteMany(IList<string> tags, IList<object> values); }
+
+    /// <summary>Called around every PLC scan cycle.</summary>
+    internal interface ICycleHook { void BeforeCycle(); void AfterCycle(double virtualMs); }
+
     /// <summary>
     /// Steps a plant inside a cycle loop: the virtual clock advances
     /// once per scan (dt = scan interval), outputs are bound before, inputs and the trajectory after.

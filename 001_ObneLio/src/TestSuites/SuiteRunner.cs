@@ -8,6 +8,42 @@ using ObneLio.PlantModels;
 
 namespace ObneLio.TestSuites
 {
+    /// <summary>The PLC a suite runs against, driven cycle by cycle in virtual time.</summary>
+    internal interface ISuiteTarget
+    {
+        object Read(string tag);
+        void Write(string tag, JToken value, bool bypassScreen = false);
+        void BeginTest(double? cycleTimeMs);
+        void EndTest();
+        void Freeze();
+        void Cycle();
+        double VirtualMs { get; }
+        long Cycles { get; }
+    }
+
+    /// <summary>Called at test start and end and around every cycle.</summary>
+    internal interface ISuiteHook
+    {
+        void OnTestStart(HookContext ctx);
+        void BeforeCycle(HookContext ctx);
+        void AfterCycle(HookContext ctx);
+        void OnTestEnd(HookContext ctx, TestResult result);
+    }
+
+    /// <summary>A hook that also wants to know when a step has ended.</summary>
+    internal interface IStepObserver { void OnStepEnd(HookContext ctx); }
+
+    /// <summary>The suite's plant model services used by the model steps.</summary>
+    internal interface ISuitePlant
+    {
+        bool Active { get; }
+        double ReadModel(string signal);
+        void ModelSet(string address, double value);
+        string Fault(JObject fault);
+        List<Sample> ModelSeries(string signal, double sinceMs);
+        void Invalidate(IEnumerable<string> tags);
+    }
+
     /// <summary>Walks the plan against an <see cref="ISuiteTarget"/>, with the cursor in the
     /// run record so the engine can stop at a deadline, persist and continue later.</summary>
     internal sealed class SuiteRunner

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using ObneLio.PlantModels;
-using ObneLio.Tools;
 
 namespace ObneLio.TestSuites
 {
