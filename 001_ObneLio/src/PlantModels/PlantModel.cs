@@ -64,9 +64,9 @@ namespace ObneLio.PlantModels
                     if (produced.TryGetValue(o.Item1, out prev))
                         throw new PlantModelException("Signal '" + o.Item1 + "' is produced by both '" + prev + "' and '" + b.Name + "'.");
                     produced[o.Item1] = b.Name;
-                    // Producing a signal and being exposed to the PLC are separate: silent outputs
-                    // are still claimed on the bus but are never sent to the PLC.
-                    if (o.Item2 != OutKind.Silent) _plcInputs[o.Item1] = o.Item2;
+                    // Producing a signal and being exposed to the PLC are separate: silent and
+                    // internal outputs are still claimed on the bus but are never sent to the PLC.
+                    if (o.Item2 != OutKind.Silent && o.Item2 != OutKind.Internal) _plcInputs[o.Item1] = o.Item2;
                 }
             // inputs that no block produces are read from the PLC; constant ports are skipped
             _plcOutputs = _blocks.SelectMany(b => b.AllInputs()).Where(p => p != null && !p.IsConstant && !produced.ContainsKey(p.Signal))
