@@ -586,7 +586,7 @@ namespace ObneLio.TestSuites
                     string key = es.Kind;
                     var cond = (JObject)el[key];
                     var conds = key == "expect_range"
-                        ? cond.Properties().ToDictionary(p => p.Name, p => ValueCondition.Parse(p.Value, 0, p.Name), StringComparer.Ordinal)
+                        ? cond.Properties().ToDictionary(p => p.Name, p => ValueCondition.Parse(p.Value, el["tolerance"] != null ? (double)el["tolerance"] : 0, p.Name), StringComparer.Ordinal)
                         : null;
                     double? duringMs = el["during_ms"] != null ? (double?)(double)el["during_ms"] : null;
                     double? windowMs = el["window_ms"] != null ? (double?)(double)el["window_ms"] : null;
