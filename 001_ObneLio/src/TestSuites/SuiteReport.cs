@@ -297,9 +297,9 @@ namespace ObneLio.TestSuites
             if (ms < 1000) return ms.ToString("0", IC) + " ms";
             double s = ms / 1000.0;
             if (s < 60) return s.ToString("0.0", IC) + " s";
+            // Seconds are rounded before the minutes are split off, so 119.6 s gives "2 min 00 s".
+            s = Math.Round(s);
             int min = (int)(s / 60);
-            // The "00" format rounds, so 119.6 s gives "1 min 60 s". Seconds are not carried over
-            // into the minute.
             if (min < 60) return min + " min " + (s - min * 60).ToString("00", IC) + " s";
             return (min / 60) + " h " + (min % 60).ToString("00", IC) + " min";
         }
