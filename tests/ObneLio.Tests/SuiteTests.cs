@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using ObneLio.PlantModels;
+using ObneLio.Targets;
 using ObneLio.TestSuites;
 using Xunit;
 
@@ -168,6 +169,55 @@ namespace ObneLio.Tests
                 Assert.Empty(rep.NotEquivalent);
             }
             finally { Directory.Delete(dir, true); }
+        }
+
+        /// <summary>A running instance of the PLCSIM stand-in (OBNELIO_PLCSIM_API, else the copy beside the tests) with two tags.</summary>
+        static object PlcsimInstance(string name)
+        {
+            if (Environment.GetEnvironmentVariable("OBNELIO_PLCSIM_API") == null)
+                Environment.SetEnvironmentVariable("OBNELIO_PLCSIM_API", AppDomain.CurrentDomain.BaseDirectory);
+            var inst = PlcsimApi.Call(PlcsimApi.Manager, "RegisterInstance", name + Guid.NewGuid().ToString("N"));
+            PlcsimApi.Call(inst, "PowerOn", 1000);
+            PlcsimApi.Call(inst, "Run", 1000);
+            PlcsimApi.Call(inst, "WriteDouble", "Fill", 0.0);
+            PlcsimApi.Call(inst, "WriteInt16", "IW_level", 0);
+            return inst;
+        }
+
+        [Fact]
+        public void Plcsim_target_runs_a_plant_suite_in_single_steps_and_restores_the_mode()
+        {
+            var inst = PlcsimInstance("suite");
+            var target = new PlcsimTarget((string)PlcsimApi.Get(inst, "Name"));
+            var clock0 = (DateTime)PlcsimApi.Get(inst, "SystemTime");
+            var since = DateTime.UtcNow;
+            var s = Parse(",\"plant_model\":" + TankAndSensor(2),
+                "[{\"id\":\"t1\",\"steps\":[{\"set\":{\"Fill\":36}},{\"wait_ms\":\"1s\"},{\"expect\":{\"IW_level\":{\"value\":2010,\"tolerance\":5}}}]}]");
+            var plant = Plant(s);
+            var t1 = Run(s, target, plant).Tests.Single();
+            Assert.Equal("PASS", t1.Status);
+            Assert.Equal((1000.0, 10L), (t1.Steps[1].VirtualMs, t1.Steps[1].Cycles));
+            Assert.Equal((short)2009, PlcsimApi.Field(PlcsimApi.Call(inst, "Read", "IW_level"), "Int16"));
+            Assert.Null(plant.BatchNote);
+            Assert.Equal(1000, ((DateTime)PlcsimApi.Get(inst, "SystemTime") - clock0).TotalMilliseconds);
+            Assert.Equal(22, target.Watch.FreezeStepsSince(since));
+            Assert.Equal("Default", PlcsimApi.Get(inst, "OperatingMode").ToString());
+        }
+
+        [Fact]
+        public void Plcsim_target_reports_a_stopped_instance_as_not_running_with_the_likely_cause()
+        {
+            var inst = PlcsimInstance("stop");
+            var target = new PlcsimTarget((string)PlcsimApi.Get(inst, "Name"));
+            target.BeginTest(50);
+            target.Cycle();
+            PlcsimApi.Call(inst, "Stop", 1000);
+            var e = Assert.Throws<InvalidOperationException>(() => target.Cycle());
+            Assert.Contains("is not running (Stop; " + target.Name + ": Freeze -> Stop", e.Message);
+            Assert.Contains("maximum cycle time", e.Message);
+            Assert.Equal((50.0, 1L), (target.VirtualMs, target.Cycles));
+            target.EndTest();
+            Assert.Equal("Default", PlcsimApi.Get(inst, "OperatingMode").ToString());
         }
     }
 }
