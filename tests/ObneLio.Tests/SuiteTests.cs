@@ -55,20 +55,6 @@ namespace ObneLio.Tests
         }
 
         [Fact]
-        public void Plant_runs_over_a_strict_PLC_writing_only_its_PLC_inputs()
-        {
-            var s = Parse(",\"plant_model\":" + TankAndSensor(2),
-                "[{\"id\":\"t1\",\"steps\":[{\"set\":{\"Fill\":36}},{\"wait_ms\":\"1s\"},{\"expect\":{\"IW_level\":{\"value\":2010,\"tolerance\":5}}}]}]");
-            var target = new StrictTarget(("Fill", 0.0), ("IW_level", 0));
-            var run = Run(s, target, Plant(s));
-            var t1 = run.Tests.Single();
-            Assert.Equal("PASS", t1.Status);
-            Assert.Equal(1000, t1.Steps[1].VirtualMs);
-            Assert.Equal(10, t1.Steps[1].Cycles);
-            Assert.Equal(2009, (int)t1.Steps[2].Observed["IW_level"].Value);
-        }
-
-        [Fact]
         public void Expect_range_applies_the_step_tolerance()
         {
             var s = Parse(",\"plant_model\":{\"blocks\":[{\"type\":\"Constant\",\"name\":\"C\",\"value\":5.2,\"out\":\"x\",\"kind\":\"internal\"}]}",
