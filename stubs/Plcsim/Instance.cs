@@ -14,11 +14,15 @@ namespace Siemens.Simatic.Simulation.Runtime
         uint OverwrittenMinimalCycleTime_ns { get; set; }
         DateTime SystemTime { get; set; }
         STagInfo[] TagInfos { get; }
+        SIPSuite4[] ControllerIPSuite4 { get; }
         event Delegate_II_EREC_DT_EOS_EOS OnOperatingStateChanged;
         ERuntimeErrorCode PowerOn(uint in_TimeOut_ms);
         ERuntimeErrorCode PowerOff(uint in_TimeOut_ms);
         void Run(uint in_TimeOut_ms);
         void Stop(uint in_TimeOut_ms);
+        void MemoryReset(uint in_TimeOut_ms);
+        void UnregisterInstance();
+        void SetIPSuite(uint in_InterfaceID, SIPSuite4 in_IPSuite, bool in_IsRemanent);
         void UpdateTagList();
         SDataValue Read(string in_Tag);
         void WriteBool(string in_Tag, bool in_Value);
@@ -63,6 +67,30 @@ namespace Siemens.Simatic.Simulation.Runtime
         public ERuntimeErrorCode PowerOff(uint in_TimeOut_ms) { Enter(EOperatingState.Off); return ERuntimeErrorCode.OK; }
         public void Run(uint in_TimeOut_ms) { Powered(); Enter(_mode == EOperatingMode.Default ? EOperatingState.Run : EOperatingState.Freeze); }
         public void Stop(uint in_TimeOut_ms) { Powered(); Enter(EOperatingState.Stop); }
+
+        /// <summary>Every tag back to its type's zero value; a running CPU goes to Stop.</summary>
+        public void MemoryReset(uint in_TimeOut_ms)
+        {
+            Powered();
+            lock (_tags) foreach (var k in _tags.Keys.ToList()) _tags[k] = new SDataValue { Type = _tags[k].Type };
+            Enter(EOperatingState.Stop);
+        }
+
+        public void UnregisterInstance()
+        {
+            if (OperatingState != EOperatingState.Off)
+                throw new SimulationRuntimeException(ERuntimeErrorCode.InvalidOperatingState, "Instance '" + Name + "' must be powered off to be unregistered.");
+            SimulationRuntimeManager.Unregister(this);
+        }
+
+        private SIPSuite4 _ip;
+        public SIPSuite4[] ControllerIPSuite4 => new[] { _ip };
+        public void SetIPSuite(uint in_InterfaceID, SIPSuite4 in_IPSuite, bool in_IsRemanent)
+        {
+            Powered();
+            if (in_InterfaceID != 0) throw new SimulationRuntimeException(ERuntimeErrorCode.InvalidArgument, "Interface " + in_InterfaceID + " does not exist.");
+            _ip = in_IPSuite;
+        }
 
         public void UpdateTagList() { Powered(); }
 

@@ -9,6 +9,9 @@ namespace Siemens.Simatic.Simulation.Runtime
     public static class SimulationRuntimeManager
     {
         private static readonly List<SimulationInstance> Instances = new List<SimulationInstance>();
+        private static int _lastId;
+
+        public static ENetworkMode NetworkMode { get; set; }
 
         public static IInstance RegisterInstance(string in_InstanceName)
         {
@@ -16,7 +19,7 @@ namespace Siemens.Simatic.Simulation.Runtime
             {
                 if (Find(in_InstanceName) != null)
                     throw new SimulationRuntimeException(ERuntimeErrorCode.AlreadyExists, "Instance '" + in_InstanceName + "' already exists.");
-                var inst = new SimulationInstance(Instances.Count + 1, in_InstanceName);
+                var inst = new SimulationInstance(++_lastId, in_InstanceName);
                 Instances.Add(inst);
                 return inst;
             }
@@ -34,6 +37,8 @@ namespace Siemens.Simatic.Simulation.Runtime
                 return Find(in_InstanceName)
                     ?? throw new SimulationRuntimeException(ERuntimeErrorCode.DoesNotExist, "Instance '" + in_InstanceName + "' does not exist.");
         }
+
+        internal static void Unregister(SimulationInstance inst) { lock (Instances) Instances.Remove(inst); }
 
         private static SimulationInstance Find(string name) => Instances.FirstOrDefault(i => string.Equals(i.Name, name, StringComparison.OrdinalIgnoreCase));
     }

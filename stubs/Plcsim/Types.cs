@@ -27,6 +27,16 @@ namespace Siemens.Simatic.Simulation.Runtime
 
     public struct SInstanceInfo { public int ID; public string Name; }
 
+    public enum ENetworkMode { Softbus, TCPIP }
+
+    /// <summary>IP address, subnet mask and default gateway of a PLC interface.</summary>
+    public struct SIPSuite4
+    {
+        public SIPSuite4(string in_IPAddress, string in_SubnetMask, string in_DefaultGateway)
+        { IPAddress = in_IPAddress; SubnetMask = in_SubnetMask; DefaultGateway = in_DefaultGateway; }
+        public string IPAddress, SubnetMask, DefaultGateway;
+    }
+
     public delegate void Delegate_II_EREC_DT_EOS_EOS(IInstance in_Sender, ERuntimeErrorCode in_ErrorCode, DateTime in_DateTime,
         EOperatingState in_PrevState, EOperatingState in_OperatingState);
 
