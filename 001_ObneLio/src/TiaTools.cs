@@ -49,6 +49,7 @@ namespace ObneLio
             PolicyEngine.ApprovalGate = _approvals;
             _groups = MainForm.ExpandProfile(Environment.GetEnvironmentVariable("OBNELIO_PROFILE"));
             AddCoreTools();
+            AddSuiteTools();
             StartLicenseRefresh();
         }
 
