@@ -52,6 +52,7 @@ namespace ObneLio
             AddLicenseTools();
             AddGovernanceTools();
             AddProjectTools();
+            AddSuiteTools();
             StartLicenseRefresh();
         }
 
