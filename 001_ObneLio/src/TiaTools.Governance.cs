@@ -112,7 +112,7 @@ namespace ObneLio
             }
         }
 
-        /// <summary>{"cmd":"remind","id"} shows the approval window again; {"cmd":"rollback","id","force"} rolls a change set back on the Openness thread.</summary>
+        /// <summary>{"cmd":"remind","id"} shows the approval window again; {"cmd":"rollback","id","force"} rolls a change set back like tia_changes, on the Openness thread.</summary>
         internal JObject ChangeCommand(string line)
         {
             try
@@ -125,13 +125,12 @@ namespace ObneLio
                         : Answer(false, "Change set " + id + " is not waiting for approval in this ObneLio (PID " + Process.GetCurrentProcess().Id + ").");
                 if (cmd == "rollback")
                 {
-                    bool force = (bool?)req["force"] == true;
-                    ToolOutcome o = _approvals.Post(() =>
-                    {
-                        RollbackResult r = _changes.Rollback(id, ProjectPath, force);
-                        return new ToolOutcome { IsError = !r.Ok, Text = RollbackText(r) };
-                    }).Result;
-                    return Answer(!o.IsError, o.Text);
+                    // The same governed call as tia_changes action=rollback, so the policy and its approval apply.
+                    var args = new JObject { ["action"] = "rollback", ["id"] = id, ["force"] = (bool?)req["force"] == true };
+                    ToolOutcome o = _approvals.Post(() => CallAudited("tia_changes", args, "ObneLio.Control", "pipe")).Result;
+                    bool ok = !o.IsError && !o.Refused;
+                    try { ok = ok && (bool?)JObject.Parse(o.Text)["ok"] != false; } catch (JsonException) { }
+                    return Answer(ok, o.Text);
                 }
                 return Answer(false, "unknown command '" + cmd + "'");
             }
@@ -139,13 +138,5 @@ namespace ObneLio
         }
 
         private static JObject Answer(bool ok, string text) { return new JObject { ["ok"] = ok, ["text"] = text }; }
-
-        private static string RollbackText(RollbackResult r)
-        {
-            var sb = new StringBuilder("Change set " + r.Id + (r.Ok ? " rolled back." : " rolled back with problems."));
-            foreach (JObject o in r.Objects) sb.Append("\n" + o["object"] + ": " + o["action"] + (o["result"] != null ? " - " + o["result"] : ""));
-            foreach (string s in r.Skipped) sb.Append("\nskipped: " + s);
-            return sb.ToString();
-        }
     }
 }

@@ -196,7 +196,13 @@ namespace ObneLio
         /// <summary>Runs an approved call through the governed path again; it is audited on its own.</summary>
         private ToolOutcome ExecuteApproved(string tool, JObject args, string setId, string client)
         {
-            var rec = new AuditRecord { Ts = DateTime.UtcNow, Tool = tool, Client = client, Transport = "approval",
+            return CallAudited(tool, args, client, "approval");
+        }
+
+        /// <summary>A governed call that does not come through the MCP server, audited here.</summary>
+        private ToolOutcome CallAudited(string tool, JObject args, string client, string transport)
+        {
+            var rec = new AuditRecord { Ts = DateTime.UtcNow, Tool = tool, Client = client, Transport = transport,
                 Kind = ToolClassifier.Classify(tool, args), Args = ArgRedactor.Summarize(args) };
             ToolOutcome o = CallGoverned(tool, args, rec);
             rec.DurationMs = (long)(DateTime.UtcNow - rec.Ts).TotalMilliseconds;
