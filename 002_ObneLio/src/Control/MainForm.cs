@@ -2038,7 +2038,8 @@ namespace ObneLio.Control
             {
                 if (_configList.SelectedItems.Count == 0) { return; }
                 var file = (ClaudeConfigFile)_configList.SelectedItems[0].Tag;
-                Process.Start("explorer.exe", "/select,\"" + file.Path + "\"");
+                try { Process.Start("explorer.exe", "/select,\"" + file.Path + "\""); }
+                catch (Exception ex) { MessageBox.Show(this, ex.Message, Text); }
             };
             buttons.Controls.Add(write);
             buttons.Controls.Add(refresh);
@@ -2322,7 +2323,8 @@ namespace ObneLio.Control
                 string dir = Path.GetDirectoryName(ServerControl.LogFile);
                 if (Directory.Exists(dir))
                 {
-                    Process.Start("explorer.exe", "\"" + dir + "\"");
+                    try { Process.Start("explorer.exe", "\"" + dir + "\""); }
+                    catch (Exception ex) { MessageBox.Show(this, ex.Message, Text); }
                 }
             };
             urlRow.Controls.Add(_urlLabel);
