@@ -110,6 +110,8 @@ namespace Siemens.Engineering.SW.Blocks
         public ProgrammingLanguage ProgrammingLanguage { get; internal set; }
         public MemoryLayout MemoryLayout { get; internal set; }
         public string HeaderAuthor { get; internal set; }
+        public MultilingualText Title { get; internal set; } = new MultilingualText(null);
+        public MultilingualText Comment { get; internal set; } = new MultilingualText(null);
         public bool IsConsistent { get; internal set; }
         /// <summary>The stand-in has no know-how protection.</summary>
         public bool IsKnowHowProtected => false;
@@ -167,6 +169,8 @@ namespace Siemens.Engineering.SW.Blocks
             b.ProgrammingLanguage = b is DataBlock ? ProgrammingLanguage.DB : ProgrammingLanguage.SCL;
             b.MemoryLayout = u.Optimized ? MemoryLayout.Optimized : MemoryLayout.Standard;
             b.HeaderAuthor = u.Author;
+            b.Title = new MultilingualText(u.Title);
+            b.Comment = new MultilingualText(u.Comment);
             if (b is InstanceDB i) i.InstanceOfName = u.InstanceOf;
             return b;
         }
@@ -186,6 +190,8 @@ namespace Siemens.Engineering.SW.Blocks
             b.ProgrammingLanguage = lang;
             b.MemoryLayout = Attr(doc, "MemoryLayout") == "Standard" ? MemoryLayout.Standard : MemoryLayout.Optimized;
             b.HeaderAuthor = Attr(doc, "HeaderAuthor");
+            b.Title = new MultilingualText(Text(top, "Title"));
+            b.Comment = new MultilingualText(Text(top, "Comment"));
             if (b is InstanceDB i) i.InstanceOfName = Attr(doc, "InstanceOfName");
             return b;
         }
@@ -193,6 +199,14 @@ namespace Siemens.Engineering.SW.Blocks
         private static XElement Attributes(XDocument doc)
         {
             return doc.Root?.Elements().FirstOrDefault(e => e.Name.LocalName.StartsWith("SW.Blocks."))?.Elements().FirstOrDefault(e => e.Name.LocalName == "AttributeList");
+        }
+
+        /// <summary>The first text of the block's multilingual text of that composition (Title, Comment).</summary>
+        private static string Text(XElement block, string composition)
+        {
+            return block.Elements().Where(e => e.Name.LocalName == "ObjectList").Elements()
+                .Where(e => e.Name.LocalName == "MultilingualText" && (string)e.Attribute("CompositionName") == composition)
+                .Descendants().Where(e => e.Name.LocalName == "Text").Select(e => e.Value).FirstOrDefault(t => !string.IsNullOrWhiteSpace(t));
         }
 
         private static string Attr(XDocument doc, string name)

@@ -33,6 +33,33 @@ namespace Siemens.Engineering
         public EngineeringTargetInvocationException(string message) : base(message) { }
     }
 
+    /// <summary>A text in the project languages, such as the title or comment of a block.</summary>
+    public sealed class MultilingualText
+    {
+        internal MultilingualText(string text)
+        {
+            Items = new MultilingualTextItemComposition();
+            if (!string.IsNullOrEmpty(text)) Items.Items.Add(new MultilingualTextItem { Text = text });
+        }
+
+        public MultilingualTextItemComposition Items { get; }
+    }
+
+    public sealed class MultilingualTextItemComposition : IEnumerable<MultilingualTextItem>
+    {
+        internal readonly List<MultilingualTextItem> Items = new List<MultilingualTextItem>();
+        public int Count => Items.Count;
+        public IEnumerator<MultilingualTextItem> GetEnumerator() => Items.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => Items.GetEnumerator();
+    }
+
+    /// <summary>The text of one language; the stand-in keeps one language.</summary>
+    public sealed class MultilingualTextItem
+    {
+        internal MultilingualTextItem() { }
+        public string Text { get; internal set; }
+    }
+
     /// <summary>A TIA Portal instance. This stand-in runs in the calling process and has no user interface.</summary>
     public sealed class TiaPortal : IDisposable
     {

@@ -10,7 +10,7 @@ namespace Siemens.Engineering
     internal sealed class SclUnit
     {
         public string Kind;            // OB, FB, FC, GlobalDB, InstanceDB, ArrayDB, Type
-        public string Name, Text, InstanceOf, Author;
+        public string Name, Text, InstanceOf, Author, Title, Comment;
         public bool Optimized = true;
     }
 
@@ -62,6 +62,11 @@ namespace Siemens.Engineering
             u.Optimized = !Regex.IsMatch(text, @"S7_Optimized_Access\s*:=\s*'FALSE'", RegexOptions.IgnoreCase);
             var author = Regex.Match(text, @"^\s*AUTHOR\s*:\s*'?([^'\n]*?)'?\s*$", RegexOptions.IgnoreCase | RegexOptions.Multiline);
             if (author.Success) u.Author = author.Groups[1].Value;
+            // TITLE = ... and the // lines before the declarations are the block title and comment.
+            var head = text.Split('\n').Skip(1).TakeWhile(l => !Regex.IsMatch(l, @"^\s*(VAR\w*|STRUCT|BEGIN)\b", RegexOptions.IgnoreCase)).ToList();
+            u.Title = head.Select(l => Regex.Match(l, @"^\s*TITLE\s*=\s*(.*?)\s*$", RegexOptions.IgnoreCase)).Where(m => m.Success).Select(m => m.Groups[1].Value).FirstOrDefault();
+            var comment = head.Select(l => Regex.Match(l, @"^\s*//(.*)$")).Where(m => m.Success).Select(m => m.Groups[1].Value.Trim()).ToList();
+            if (comment.Count > 0) u.Comment = string.Join("\n", comment);
             if (u.Kind != "GlobalDB") return u;
             foreach (var line in text.Split('\n').Skip(1))
             {
