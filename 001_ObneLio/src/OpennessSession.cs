@@ -21,7 +21,7 @@ namespace ObneLio
     /// tools and the change-set access only, so the server starts and answers tia_status
     /// without Openness. Called on the Openness worker thread.
     /// </summary>
-    internal sealed class OpennessSession : IDisposable
+    internal sealed partial class OpennessSession : IDisposable
     {
         private TiaPortal _portal;
         private Project _project;

@@ -4,6 +4,8 @@ using System.Linq;
 using System.Xml.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using ObneLio.Governance;
+using ObneLio.Licensing;
 using Xunit;
 
 namespace ObneLio.Tests
@@ -170,6 +172,119 @@ namespace ObneLio.Tests
         public void CodeDuplicate_IsMarkedAsNeedingCode()
         {
             Assert.True(CcRules.All.Single(r => r.Id == "code.duplicate").NeedsCode);
+        }
+
+        static ToolOutcome Call(TiaTools tools, string tool, object args)
+        {
+            return tools.CallGoverned(tool, JObject.FromObject(args), new AuditRecord { Tool = tool, Client = "test", Transport = "stdio" });
+        }
+
+        static void Standard(TiaTools tools)
+        {
+            tools.LicenseAt = now => new LicenseState { Tier = LicenseTier.Standard, Source = "license",
+                Modules = new HashSet<string>(LicenseTiers.TierModules[LicenseTier.Standard], StringComparer.OrdinalIgnoreCase) };
+        }
+
+        const string FbCheck =
+            "FUNCTION_BLOCK \"FB_Check\"\nTITLE = Check sample\n{ S7_Optimized_Access := 'TRUE' }\nVERSION : 0.1\n//Jump, unused local, CASE without ELSE\n" +
+            "   VAR_INPUT\n      mode : Int; // mode\n   END_VAR\n   VAR_OUTPUT\n      state : Int; // state\n   END_VAR\n" +
+            "   VAR_TEMP\n      spare : Int;\n   END_VAR\nBEGIN\n" +
+            "\tCASE #mode OF\n\t    1: #state := 1;\n\tEND_CASE;\n\tGOTO done;\n\tdone: ;\nEND_FUNCTION_BLOCK\n";
+
+        [Fact]
+        public void CodeCheck_OnFree_IsRefusedNamingModuleAnalysis()
+        {
+            using (new TestEnv())
+            {
+                var o = Call(new TiaTools(), "tia_code_check", new { });
+                Assert.True(o.Refused && o.IsError);
+                Assert.StartsWith("Refused by the licence: tool 'tia_code_check' needs the module 'analysis' (Standard licence).", o.Text);
+            }
+        }
+
+        static string[] Rows(JObject r, string block = null)
+        {
+            return r["findings"].Where(f => block == null || (string)f["object"] == block)
+                .Select(f => f["rule"] + "|" + f["object"] + "|" + f["line"] + "|" + f["member"] + "|" + f["message"]).ToArray();
+        }
+
+        [Fact]
+        public void CodeCheck_OnTheSampleProject_ReportsTheImportedBlocksFindings()
+        {
+            using (var env = new TestEnv())
+            {
+                var tools = ProjectTests.Open(env, out _);
+                ProjectTests.Ok(tools, "tia_import_source", new { source = FbCheck });
+                Standard(tools);
+                var r = JObject.Parse(ProjectTests.Ok(tools, "tia_code_check", new { }));
+                Assert.Equal("PLC_1", (string)r["plc"]);
+                Assert.True((bool)r["wholePlc"]);
+                Assert.Equal(6, (int)r["blocks"]);
+                Assert.Equal(new[]
+                {
+                    "block.inconsistent|FB_Check|||Block is inconsistent (not compiled).",
+                    "code.goto|FB_Check|19||Jump/label used (GOTO done).",
+                    "code.unused_local|FB_Check|13|spare|Temp 'spare' is declared but not used in the code.",
+                    "scl.case_without_else|FB_Check|16||CASE without ELSE.",
+                }, Rows(r, "FB_Check"));
+                Assert.Equal("error", (string)r["findings"][0]["severity"]);
+                Assert.Contains("doc.block_title|Scale|||Block has no title.", Rows(r));
+                Assert.DoesNotContain("doc.block_title|Main|||Block has no title.", Rows(r));
+            }
+        }
+
+        [Fact]
+        public void CodeCheck_NamedBlocks_AreCheckedAloneAndUnknownOnesRefused()
+        {
+            using (var env = new TestEnv())
+            {
+                var tools = ProjectTests.Open(env, out _);
+                Standard(tools);
+                var r = JObject.Parse(ProjectTests.Ok(tools, "tia_code_check", new { blocks = new[] { "conveyor" } }));
+                Assert.False((bool)r["wholePlc"]);
+                Assert.Equal(new[]
+                {
+                    "code.global_access|Conveyor|||Global tag access \"Start\" inside FC.",
+                    "code.global_access|Conveyor|||Global tag access \"ConveyorOn\" inside FC.",
+                    "doc.block_title|Conveyor|||Block has no title.",
+                    "naming.block|Conveyor|||FC name 'Conveyor' does not match ^FC_.",
+                    "doc.block_comment|Conveyor|||Block has no comment.",
+                    "doc.network|Conveyor|||Network 1 has no title.",
+                }, Rows(r));
+                Assert.Equal("Block 'Nope' not found in PLC_1.", Call(tools, "tia_code_check", new { blocks = new[] { "Nope" } }).Text);
+                r = JObject.Parse(ProjectTests.Ok(tools, "tia_code_check", new { include = new[] { "project.unused_object" } }));
+                Assert.Empty(r["findings"]);
+                Assert.Equal(new[] { "Rule project.unused_object: cross references are not read, so it reports nothing." }, r["notes"].Select(n => (string)n));
+            }
+        }
+
+        [Fact]
+        public void CodeCheck_UnknownRuleInConfig_ReturnsTheEnginesError()
+        {
+            using (new TestEnv())
+            {
+                var tools = new TiaTools();
+                Standard(tools);
+                var o = Call(tools, "tia_code_check", new { config = new { rules = new { code_goto = new { } } } });
+                Assert.True(o.IsError);
+                Assert.StartsWith("config: unknown rule 'code_goto'. Rules: naming.block, naming.udt,", o.Text);
+            }
+        }
+
+        [Fact]
+        public void CodeCheckRules_ListsTheCatalogue()
+        {
+            using (new TestEnv())
+            {
+                var tools = new TiaTools();
+                Standard(tools);
+                var r = JObject.Parse(ProjectTests.Ok(tools, "tia_code_check_rules", new { }));
+                Assert.Equal(26, r["rules"].Count());
+                var unused = r["rules"].Single(x => (string)x["id"] == "project.unused_object");
+                Assert.Equal("{\"id\":\"project.unused_object\",\"group\":\"project\",\"description\":\"" + CcRules.All[25].Description + "\",\"severity\":\"warning\","
+                    + "\"enabledByDefault\":false,\"parameters\":{\"objects\":[\"blocks\",\"types\",\"tags\"]},\"perBlock\":false,\"wholePlc\":true,"
+                    + "\"projectAlways\":false,\"needsCode\":false,\"needsXref\":true}", unused.ToString(Formatting.None));
+            }
         }
     }
 }

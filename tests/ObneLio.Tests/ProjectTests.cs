@@ -23,7 +23,7 @@ namespace ObneLio.Tests
         }
 
         /// <summary>The tool layer with Openness at the stand-in; the sample project is copied under the test's home and opened.</summary>
-        private static TiaTools Open(TestEnv env, out string project)
+        internal static TiaTools Open(TestEnv env, out string project)
         {
             env.Set("TIA_PUBLICAPI_DIR", Path.Combine(Stub, "bin"));
             if (OpennessResolver.ApiDir == null) OpennessResolver.Install();
@@ -41,7 +41,7 @@ namespace ObneLio.Tests
             return tools.CallGoverned(tool, JObject.FromObject(args), new AuditRecord { Tool = tool, Client = "test", Transport = "stdio" });
         }
 
-        private static string Ok(TiaTools tools, string tool, object args)
+        internal static string Ok(TiaTools tools, string tool, object args)
         {
             var o = Call(tools, tool, args);
             Assert.False(o.IsError, o.Text);
