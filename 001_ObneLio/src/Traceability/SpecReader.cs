@@ -108,6 +108,7 @@ namespace ObneLio.Traceability
                 notes.AddRange(pdf.Notes);
             }
             var doc = ReadLayoutText(text);
+            if (doc.Pages == 1) foreach (var b in doc.Blocks) b.Page = 1;
             doc.Type = "pdf";
             doc.Extractor = extractor;
             doc.Notes.AddRange(notes);

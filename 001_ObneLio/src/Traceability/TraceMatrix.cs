@@ -175,10 +175,10 @@ namespace ObneLio.Traceability
             var added = new List<Requirement>();
             foreach (var kv in suite.RequirementCatalog)
             {
-                // A catalog key that is already a requirement id, or that resolves through a
-                // section, is skipped. Only keys unknown to the set are proposed with default
-                // category and priority.
-                if (set2.Find(kv.Key) != null) continue;
+                // A catalog key that is already a requirement id, already proposed (in any case),
+                // or that resolves through a section, is skipped. Only keys unknown to the set are
+                // proposed with default category and priority.
+                if (set2.Find(kv.Key) != null || added.Any(r => string.Equals(r.Id, kv.Key, StringComparison.OrdinalIgnoreCase))) continue;
                 string how;
                 if (ResolveRef(set2, kv.Key, out how).Count > 0) continue;
                 added.Add(new Requirement { Id = kv.Key, Text = kv.Value ?? "", Section = "", Category = "function", Priority = "medium", Origin = "suite catalog" });
