@@ -10,6 +10,7 @@ using Newtonsoft.Json.Linq;
 using ObneLio.PlantModels;
 using ObneLio.Targets;
 using ObneLio.TestSuites;
+using ObneLio.Traceability;
 
 namespace ObneLio
 {
@@ -171,7 +172,9 @@ namespace ObneLio
                 case "report":
                 {
                     RunRecord run = RunStore.Resolve(resultsDir, Str(a, "run_id"), false);
-                    JObject data = SuiteReport.BuildData(run, suite, DateTime.UtcNow, Str(a, "title"));
+                    JObject trace = suite.RequirementsFile != null
+                        ? TraceMatrix.Build(suite, tests, RequirementSet.Load(Path.Combine(suite.BaseDir, suite.RequirementsFile)), run) : null;
+                    JObject data = SuiteReport.BuildData(run, suite, DateTime.UtcNow, Str(a, "title"), trace);
                     var written = SuiteReport.Write(data, RunStore.RunDir(resultsDir, run.RunId), Strings(a, "formats") ?? new List<string> { "html", "md", "xlsx" });
                     return new { run_id = run.RunId, verdict = (string)data["verdict"], sha256 = written.hash, files = written.files };
                 }

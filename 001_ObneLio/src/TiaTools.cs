@@ -53,6 +53,7 @@ namespace ObneLio
             AddGovernanceTools();
             AddProjectTools();
             AddSuiteTools();
+            AddRequirementTools();
             StartLicenseRefresh();
         }
 
