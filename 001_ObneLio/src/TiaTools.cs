@@ -54,6 +54,7 @@ namespace ObneLio
             AddProjectTools();
             AddSuiteTools();
             AddCodeCheckTools();
+            AddRequirementTools();
             StartLicenseRefresh();
         }
 
