@@ -135,12 +135,13 @@ namespace ObneLio
             }
 
             var call = new PolicyCallContext { Tool = name, Kind = kind, Group = def.Group, Args = args, ProjectPath = ProjectPath };
-            PolicyDecision d = PolicyEngine.Evaluate(new PolicyStore(PolicyStore.DefaultMachinePath).Effective(ProjectPath), call,
+            EffectivePolicy eff = new PolicyStore(PolicyStore.DefaultMachinePath).Effective(ProjectPath);
+            PolicyDecision d = PolicyEngine.Evaluate(eff, call,
                 new[] { PolicyStore.DefaultMachinePath, AuditLog.DefaultDir, ChangeSetManager.DefaultDir });
             rec.Policy = d.Rule;
             rec.Approval = d.Approval;
             if (!d.Allowed)
-                return d.NeedsApproval ? RequestApproval(name, kind, args, rec, d) : new ToolOutcome { IsError = true, Refused = true, Text = d.Message };
+                return d.NeedsApproval ? RequestApproval(name, kind, args, rec, d, eff.Policy) : new ToolOutcome { IsError = true, Refused = true, Text = d.Message };
 
             rec.Project = ProjectPath;
             List<string> objects = ObjectTargets.Describe(name, args);
@@ -173,13 +174,12 @@ namespace ObneLio
         }
 
         /// <summary>The call waits for a human decision in the approval window; it runs once approved.</summary>
-        private ToolOutcome RequestApproval(string name, string kind, JObject args, AuditRecord rec, PolicyDecision d)
+        private ToolOutcome RequestApproval(string name, string kind, JObject args, AuditRecord rec, PolicyDecision d, PolicyDoc policy)
         {
             ChangeSet cs;
             bool existing;
             try
             {
-                var policy = new PolicyStore(PolicyStore.DefaultMachinePath).Effective(ProjectPath).Policy;
                 bool credentials = (policy.ApprovalCredentials ?? new List<string>()).Contains(kind, StringComparer.OrdinalIgnoreCase);
                 cs = _approvals.Request(ChangeSetManager.SessionKey(rec.Client, rec.Transport), rec.Client, rec.Transport, ProjectPath,
                     name, kind, args, credentials, null, out existing);
