@@ -79,6 +79,31 @@ namespace ObneLio.Tests
         }
 
         [Fact]
+        public void MainForm_PoliciesTab_DefaultSavedUnchangedReloadsAsDefault()
+        {
+            using (var env = new TestEnv())
+            {
+                ObneLio.Governance.PolicyStore.SaveWithBackup(ObneLio.Governance.PolicyStore.DefaultMachinePath, ObneLio.Governance.PolicyDoc.Default());
+                using (var form = new MainForm())
+                {
+                    form.Show();
+                    Application.DoEvents();
+                    var controls = All(form).ToList();
+                    var tabs = controls.OfType<TabControl>().Single();
+                    tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().Single(p => p.Text == "Политики");
+                    Application.DoEvents();
+                    controls.OfType<Button>().Single(b => b.Text == "Save (with backup)").PerformClick();
+                    controls.OfType<Button>().Single(b => b.Text == "Reload").PerformClick();
+                    Assert.Single(controls.OfType<Label>(), l => l.Text.EndsWith(" - default policy"));
+                    form.Close();
+                }
+            }
+        }
+
+        static System.Collections.Generic.IEnumerable<System.Windows.Forms.Control> All(System.Windows.Forms.Control c) =>
+            c.Controls.Cast<System.Windows.Forms.Control>().SelectMany(x => new[] { x }.Concat(All(x)));
+
+        [Fact]
         public void MainForm_OpensWithEightTabs()
         {
             using (var env = new TestEnv())

@@ -203,7 +203,8 @@ namespace ObneLio.Control
                     throw new InvalidOperationException("no bundle was written to " + dir);
                 }
                 // select the file in Explorer
-                Process.Start("explorer.exe", "/select,\"" + latest.FullName + "\"");
+                try { Process.Start("explorer.exe", "/select,\"" + latest.FullName + "\""); }
+                catch (Exception ex) { MessageBox.Show(this, "Support bundle written to " + latest.FullName + "\n\n" + ex.Message, "ObneLio support bundle"); }
             }
             catch (Exception ex)
             {

@@ -103,9 +103,17 @@ namespace ObneLio.Governance
         {
             get
             {
-                JObject a = Normalized().ToJObject(), b = Default().ToJObject();
-                a.Remove("comment");
-                return JToken.DeepEquals(a, b);
+                // The rules, not the order of a list; no credential kinds is the same as none listed.
+                JObject Rules(PolicyDoc d)
+                {
+                    JObject o = d.Normalized().ToJObject();
+                    o.Remove("comment");
+                    if (o["approval_credentials"]?.HasValues == false) o.Remove("approval_credentials");
+                    foreach (JProperty p in o.Properties().Where(p => p.Value is JArray).ToList())
+                        p.Value = new JArray(p.Value.Select(v => (string)v).OrderBy(v => v, StringComparer.OrdinalIgnoreCase));
+                    return o;
+                }
+                return JToken.DeepEquals(Rules(this), Rules(Default()));
             }
         }
 
