@@ -90,7 +90,7 @@ namespace ObneLio.Tests
         }
 
         [Fact]
-        public void Status_OnFree_ShowsTheMachineId()
+        public void Status_OnFree_ShowsTheMachineId_AndWhyALicenceFileIsNotTaken()
         {
             using (new TestEnv())
             {
@@ -99,6 +99,12 @@ namespace ObneLio.Tests
                 Assert.Equal("Free (no license file)", (string)s["license"]);
                 Assert.Equal(MachineId.Get(), (string)s["machineId"]);
                 Assert.Equal(new[] { "core" }, s["modules"].Select(m => (string)m));
+
+                Directory.CreateDirectory(LicensePaths.LicenseDir);
+                File.WriteAllText(LicensePaths.LicenseFilePath, "{\"format\":{},\"payload\":\"e30=\",\"signature\":\"\"}");
+                s = Call(new TiaTools(), new JObject { ["action"] = "status" }, out o);
+                Assert.False(o.IsError, o.Text);
+                Assert.EndsWith(": unknown license format '{}')", (string)s["license"]);
             }
         }
 

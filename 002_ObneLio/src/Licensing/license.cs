@@ -307,16 +307,16 @@ namespace ObneLio.Licensing
             catch (Exception e) { return Fail("not a license file (" + e.Message + ")"); }
 
             // The pre-1.1 format label is accepted too, through NormalizeFormat.
-            if (!Legacy.LegacyNames.FormatMatches((string)root["format"], Format))
-                return Fail("unknown license format '" + (string)root["format"] + "'");
+            if (!Legacy.LegacyNames.FormatMatches(root["format"]?.ToString(), Format))
+                return Fail("unknown license format '" + root["format"]?.ToString() + "'");
 
             byte[] payload, signature;
             try
             {
                 // A missing field decodes to an empty array and then fails the signature check
                 // instead of throwing.
-                payload = Convert.FromBase64String((string)root["payload"] ?? "");
-                signature = Convert.FromBase64String((string)root["signature"] ?? "");
+                payload = Convert.FromBase64String(root["payload"]?.ToString() ?? "");
+                signature = Convert.FromBase64String(root["signature"]?.ToString() ?? "");
             }
             catch (FormatException) { return Fail("license file is damaged (base64)"); }
 
