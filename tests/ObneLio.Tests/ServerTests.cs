@@ -6,6 +6,7 @@ using System.Net;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using ObneLio.Governance;
+using ObneLio.Legacy;
 using Xunit;
 
 namespace ObneLio.Tests
@@ -114,6 +115,26 @@ namespace ObneLio.Tests
             {
                 headers = r.Headers;
                 return (int)r.StatusCode;
+            }
+        }
+
+        [Fact]
+        public void LegacyDataFolder_AFailedMigrationIsRetriedOnTheNextStart_AndLogsMayDiffer()
+        {
+            using (var env = new TestEnv())
+            {
+                void Start() { var p = TestEnv.Server("", redirectInput: true); p.StandardInput.Close(); Assert.True(p.WaitForExit(30000)); }
+                string old = Path.GetDirectoryName(env.Write(".local/share/TiaMcp/keep.txt", "old data"));
+                System.Diagnostics.Process.Start("ln", "-s nowhere \"" + Path.Combine(old, "broken") + "\"").WaitForExit();
+                Start();
+                Assert.True(File.Exists(Path.Combine(env.DataDir, "obnelio-policy.json")));
+                File.Delete(Path.Combine(old, "broken"));
+                Start();
+                Assert.Equal("old data", File.ReadAllText(Path.Combine(env.DataDir, "keep.txt")));
+
+                env.Write("a/logs/obnelio.log", "1");
+                env.Write("b/logs/obnelio.log", "12");
+                Assert.Null(LegacyNames.VerifyTree(Path.Combine(env.Root, "a"), Path.Combine(env.Root, "b")));
             }
         }
 

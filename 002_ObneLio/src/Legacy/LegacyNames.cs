@@ -51,7 +51,7 @@ namespace ObneLio.Legacy
         public const string OldSigningKeyFolder = OldProduct + "Licensing";
 
         /// <summary>Presence marks a migration that is still pending (the old folder
-        /// was in use); the next start retries.</summary>
+        /// was in use or the copy failed); the next start retries.</summary>
         public const string PendingMarker = "migration-pending.txt";
 
         /// <summary>Forwards each legacy <c>TIAMCP_*</c> environment variable to its
@@ -179,7 +179,7 @@ namespace ObneLio.Legacy
         /// to the <c>ObneLio</c> ones. The old folder is kept, renamed with a
         /// <c>.migrated-</c> suffix. Only a verified complete copy is taken over;
         /// a failure restores the old folder. A folder in use is postponed (the
-        /// marker tells the next start to retry).
+        /// marker tells the next start to retry, as after a failure).
         /// </summary>
         public static MigrationReport MigrateDataFolders(DateTime now)
         {
@@ -358,6 +358,16 @@ namespace ObneLio.Legacy
                     }
                     catch { }
                 }
+                // Marked like a postponed migration, so the next start sets aside what is written
+                // here meanwhile and retries.
+                try
+                {
+                    Directory.CreateDirectory(newDir);
+                    File.WriteAllText(Path.Combine(newDir, PendingMarker),
+                        "The migration of " + oldDir + " failed (" + e.Message + ").\r\n"
+                        + "The next start retries it. Data written here meanwhile is kept in a ObneLio.pre-migration-* folder.\r\n");
+                }
+                catch { }
                 report.Messages.Add("Migration of " + oldDir + " failed: " + e.Message + ". "
                     + (restored ? "The old folder is unchanged" : "The old data is in " + staging + "; rename it back to " + oldDir)
                     + ". Start ObneLio again to retry.");
@@ -408,7 +418,7 @@ namespace ObneLio.Legacy
                 if (!File.Exists(target)) return relative + " missing";
                 // Files under logs may be hashed while still being appended to, so a mismatch
                 // there is tolerated; a missing log still fails.
-                if (Hash(file) != Hash(target) && !relative.StartsWith("logs\\", StringComparison.OrdinalIgnoreCase))
+                if (Hash(file) != Hash(target) && !relative.Replace('/', '\\').StartsWith("logs\\", StringComparison.OrdinalIgnoreCase))
                     return relative + " differs";
             }
             return null;
