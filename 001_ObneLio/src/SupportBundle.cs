@@ -62,12 +62,15 @@ namespace ObneLio
                 if (name.StartsWith("OBNELIO_", StringComparison.OrdinalIgnoreCase))
                     env[name] = ArgRedactor.IsSecretName(name) ? ArgRedactor.Redacted : (string)e.Value;
             }
+            // The version of the Openness found, not its folder (paths are redacted anyway).
+            string dll = OpennessResolver.ApiDir == null ? null : Path.Combine(OpennessResolver.ApiDir, "Siemens.Engineering.dll");
             var info = new JObject
             {
                 ["obnelio"] = AppInfo.Version,
                 ["os"] = Environment.OSVersion.ToString(),
                 ["dotnet"] = Environment.Version.ToString(),
-                ["openness"] = OpennessResolver.ApiDir ?? "(not found)",
+                ["openness"] = dll == null ? "(not found)" : TiaBuild.ProductName + ", Siemens.Engineering "
+                    + (File.Exists(dll) ? System.Diagnostics.FileVersionInfo.GetVersionInfo(dll).FileVersion ?? "(no file version)" : "(no Siemens.Engineering.dll)"),
                 ["environment"] = env,
                 ["api_keys"] = JToken.FromObject(SafeKeyCount()),
             };

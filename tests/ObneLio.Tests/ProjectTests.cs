@@ -13,7 +13,7 @@ namespace ObneLio.Tests
 {
     public class ProjectTests
     {
-        private static readonly string Stub = FindStub();
+        internal static readonly string Stub = FindStub();
 
         private static string FindStub()
         {

@@ -145,6 +145,8 @@ namespace ObneLio.Tests
             {
                 env.Set("OBNELIO_CALL_TIMEOUT_S", "42");
                 env.Set("OBNELIO_API_KEY", "tmcp_abcdefghijklmnop");
+                env.Set("TIA_PUBLICAPI_DIR", Path.Combine(ProjectTests.Stub, "bin"));
+                if (OpennessResolver.ApiDir == null) OpennessResolver.Install();
                 new AuditLog(Path.Combine(env.DataDir, "audit")).Append(new AuditRecord { Tool = "tia_status", Kind = "read",
                     Project = "/home/anna/Plant.ap21", Args = new JObject { ["path"] = "/x" }, Message = "mail ops@example.com" });
                 Log.Init(Path.Combine(env.DataDir, "logs"));
@@ -160,6 +162,7 @@ namespace ObneLio.Tests
                     Assert.Equal("42", (string)info["environment"]["OBNELIO_CALL_TIMEOUT_S"]);
                     Assert.Equal("***", (string)info["environment"]["OBNELIO_API_KEY"]);
                     Assert.Equal("Free", (string)info["license"]["tier"]);
+                    Assert.Equal("TIA Portal V21, Siemens.Engineering 21.0.0.0", (string)info["openness"]);
                     string audit = Text("audit-last-200.jsonl");
                     Assert.Contains("\"tool\":\"tia_status\"", audit);
                     Assert.DoesNotContain("Plant", audit);
