@@ -150,7 +150,7 @@ namespace ObneLio
             {
                 _listener.Start();
             }
-            catch (HttpListenerException e)
+            catch (Exception e) when (e is HttpListenerException || e is System.Net.Sockets.SocketException)
             {
                 Log.Write("HTTP transport: cannot listen on " + string.Join(", ", hosts) + ":" + _port +
                     ": " + e.Message +

@@ -79,6 +79,11 @@ namespace ObneLio.Tests
                     Assert.False(string.IsNullOrEmpty(headers["Mcp-Session-Id"]));
                     Assert.Equal(401, Post(url, init, "tmcp_wrongwrongwrong", out _));
                     Assert.Equal(url, HttpServerState.Read(port).Url);
+                    var second = TestEnv.Server("--http --port " + port);
+                    Assert.True(second.WaitForExit(30000));
+                    second.WaitForExit();
+                    Assert.Equal(2, second.ExitCode);
+                    Assert.Contains("cannot listen on 127.0.0.1, localhost:" + port, TestEnv.ErrorLog.ToString());
 
                     ApiKeyStore.Revoke(entry.Id);
                     Assert.True(WaitFor(() => Post(url, init, key, out _) == 401));
