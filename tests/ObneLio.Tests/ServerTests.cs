@@ -6,6 +6,7 @@ using System.Net;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using ObneLio.Governance;
+using ObneLio.Legacy;
 using Xunit;
 
 namespace ObneLio.Tests
@@ -78,6 +79,11 @@ namespace ObneLio.Tests
                     Assert.False(string.IsNullOrEmpty(headers["Mcp-Session-Id"]));
                     Assert.Equal(401, Post(url, init, "tmcp_wrongwrongwrong", out _));
                     Assert.Equal(url, HttpServerState.Read(port).Url);
+                    var second = TestEnv.Server("--http --port " + port);
+                    Assert.True(second.WaitForExit(30000));
+                    second.WaitForExit();
+                    Assert.Equal(2, second.ExitCode);
+                    Assert.Contains("cannot listen on 127.0.0.1, localhost:" + port, TestEnv.ErrorLog.ToString());
 
                     ApiKeyStore.Revoke(entry.Id);
                     Assert.True(WaitFor(() => Post(url, init, key, out _) == 401));
@@ -118,12 +124,34 @@ namespace ObneLio.Tests
         }
 
         [Fact]
+        public void LegacyDataFolder_AFailedMigrationIsRetriedOnTheNextStart_AndLogsMayDiffer()
+        {
+            using (var env = new TestEnv())
+            {
+                void Start() { var p = TestEnv.Server("", redirectInput: true); p.StandardInput.Close(); Assert.True(p.WaitForExit(30000)); }
+                string old = Path.GetDirectoryName(env.Write(".local/share/TiaMcp/keep.txt", "old data"));
+                System.Diagnostics.Process.Start("ln", "-s nowhere \"" + Path.Combine(old, "broken") + "\"").WaitForExit();
+                Start();
+                Assert.True(File.Exists(Path.Combine(env.DataDir, "obnelio-policy.json")));
+                File.Delete(Path.Combine(old, "broken"));
+                Start();
+                Assert.Equal("old data", File.ReadAllText(Path.Combine(env.DataDir, "keep.txt")));
+
+                env.Write("a/logs/obnelio.log", "1");
+                env.Write("b/logs/obnelio.log", "12");
+                Assert.Null(LegacyNames.VerifyTree(Path.Combine(env.Root, "a"), Path.Combine(env.Root, "b")));
+            }
+        }
+
+        [Fact]
         public void SupportBundle_CollectsSettingsAuditAndLogs_WithSecretsRedacted()
         {
             using (var env = new TestEnv())
             {
                 env.Set("OBNELIO_CALL_TIMEOUT_S", "42");
                 env.Set("OBNELIO_API_KEY", "tmcp_abcdefghijklmnop");
+                env.Set("TIA_PUBLICAPI_DIR", Path.Combine(ProjectTests.Stub, "bin"));
+                if (OpennessResolver.ApiDir == null) OpennessResolver.Install();
                 new AuditLog(Path.Combine(env.DataDir, "audit")).Append(new AuditRecord { Tool = "tia_status", Kind = "read",
                     Project = "/home/anna/Plant.ap21", Args = new JObject { ["path"] = "/x" }, Message = "mail ops@example.com" });
                 Log.Init(Path.Combine(env.DataDir, "logs"));
@@ -139,6 +167,7 @@ namespace ObneLio.Tests
                     Assert.Equal("42", (string)info["environment"]["OBNELIO_CALL_TIMEOUT_S"]);
                     Assert.Equal("***", (string)info["environment"]["OBNELIO_API_KEY"]);
                     Assert.Equal("Free", (string)info["license"]["tier"]);
+                    Assert.Equal("TIA Portal V21, Siemens.Engineering 21.0.0.0", (string)info["openness"]);
                     string audit = Text("audit-last-200.jsonl");
                     Assert.Contains("\"tool\":\"tia_status\"", audit);
                     Assert.DoesNotContain("Plant", audit);
