@@ -124,6 +124,23 @@ namespace ObneLio.Tests
         }
 
         [Fact]
+        public void Rollback_TakesAnObjectAsOne_WhetherItsPlcIsNamedOrLeftOut()
+        {
+            using (var env = new TestEnv())
+            {
+                var tools = Open(env, out _);
+                string before = Ok(tools, "tia_export_block", new { block = "Motor" });
+                Ok(tools, "tia_import_source", new { source = MotorV2 });
+                string id = (string)JObject.Parse(Ok(tools, "tia_import_source", new { source = MotorV2.Replace("0.2", "0.3"), plc = "PLC_1" }))["changeSet"]["id"];
+                var rollback = JObject.Parse(Ok(tools, "tia_changes", new { action = "rollback", id }));
+                Assert.True((bool)rollback["ok"]);
+                Assert.Equal(new[] { "block Limit deleted", "block Motor re-imported" }, rollback["objects"].Select(o => o["object"] + " " + o["action"]));
+                Assert.Equal(before, Ok(tools, "tia_export_block", new { block = "Motor" }));
+                Assert.DoesNotContain("Limit", BlockNames(tools));
+            }
+        }
+
+        [Fact]
         public void Compile_ReportsUnbalancedKeywordsAndUnknownNames()
         {
             using (var env = new TestEnv())

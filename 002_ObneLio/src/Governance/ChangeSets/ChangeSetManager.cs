@@ -333,8 +333,10 @@ namespace ObneLio.Governance.ChangeSets
         internal ChangeObject FindObject(ChangeSet cs, SnapshotTarget t)
         {
             // An empty tag_table name stands for the default table. It matches whichever tracked
-            // object was flagged DefaultTable, whatever name it resolved to.
-            return cs.Objects.FirstOrDefault(o => o.Key == t.Key)
+            // object was flagged DefaultTable, whatever name it resolved to. A PLC left out names
+            // the project's only PLC, so it matches the same object named with its PLC.
+            return cs.Objects.FirstOrDefault(o => o.Key == t.Key || o.Category == t.Category && string.IsNullOrEmpty(o.Plc) != string.IsNullOrEmpty(t.Plc)
+                                                  && string.Equals(o.Name, t.Name, StringComparison.OrdinalIgnoreCase))
                 ?? (t.Category == "tag_table" && t.Name.Length == 0   // caller-agnostic default table
                     ? cs.Objects.FirstOrDefault(o => o.Category == "tag_table" && o.DefaultTable == true) : null);
         }
