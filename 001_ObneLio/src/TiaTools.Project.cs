@@ -144,7 +144,7 @@ namespace ObneLio
                         cs.Closed = _changes.Now;
                         cs.CloseReason = "project archive (tia_changes protect)";
                     }
-                    string name = Path.GetFileNameWithoutExtension(ProjectPath) + "_" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".zap" + TiaBuild.Major;
+                    string name = Path.GetFileNameWithoutExtension(ProjectPath) + "_" + DateTime.Now.ToString("yyyyMMdd-HHmmss-fff") + ".zap" + TiaBuild.Major;
                     cs.Archive = Openness(s => s.Archive(cs.Dir, name));
                     _changes.Save(cs);
                     return new { id = cs.Id, archive = cs.Archive, note = "The project as it is now, unsaved changes included. Retrieve the archive in TIA Portal to go back to it." };
