@@ -202,8 +202,8 @@ namespace ObneLio
                     }
                     Add(list, SclTok.Ident, word, from, n, s);
                     i = j;
-                    // `REGION text` - keep the rest of the line as a comment
-                    if (word.Equals("REGION", StringComparison.OrdinalIgnoreCase))
+                    // `REGION text` and `TITLE = text` - keep the rest of the line as a comment
+                    if (word.Equals("REGION", StringComparison.OrdinalIgnoreCase) || word.Equals("TITLE", StringComparison.OrdinalIgnoreCase) && s.Substring(i).TrimStart(' ', '\t').StartsWith("="))
                     {
                         int end = s.IndexOf('\n', i); if (end < 0) end = n;
                         Add(list, SclTok.Comment, s.Substring(i, end - i).Trim(), from, n, s);

@@ -259,6 +259,25 @@ namespace ObneLio.Tests
         }
 
         [Fact]
+        public void CodeCheck_TitleLine_IsNotReadAsCode()
+        {
+            using (var env = new TestEnv())
+            {
+                var tools = ProjectTests.Open(env, out _);
+                ProjectTests.Ok(tools, "tia_import_source", new { source = FbCheck.Replace("Check sample", "Operator's panel: Begin Var test") });
+                Standard(tools);
+                var r = JObject.Parse(ProjectTests.Ok(tools, "tia_code_check", new { blocks = new[] { "FB_Check" } }));
+                Assert.Equal(new[]
+                {
+                    "block.inconsistent|FB_Check|||Block is inconsistent (not compiled).",
+                    "code.goto|FB_Check|19||Jump/label used (GOTO done).",
+                    "code.unused_local|FB_Check|13|spare|Temp 'spare' is declared but not used in the code.",
+                    "scl.case_without_else|FB_Check|16||CASE without ELSE.",
+                }, Rows(r));
+            }
+        }
+
+        [Fact]
         public void CodeCheck_UnknownRuleInConfig_ReturnsTheEnginesError()
         {
             using (new TestEnv())
