@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 using Siemens.Engineering;
+using Siemens.Engineering.CrossReference;
 using Siemens.Engineering.SW;
 using Siemens.Engineering.SW.Blocks;
 
@@ -15,9 +16,10 @@ namespace ObneLio
         /// The PLC's blocks, tags, user constants and PLC data types as the code check sees them;
         /// fills blocks with the blocks checked (all, or the named ones). Block code is read only
         /// when withCode: SCL blocks and data blocks through their generated source, LAD/FBD blocks
-        /// through their SimaticML export. Cross references are not read (Unused* stay null).
+        /// through their SimaticML export. With withXref and the whole PLC, the Unused* lists hold the
+        /// blocks (but OBs), PLC data types and tags nothing uses, one cross-reference query per object.
         /// </summary>
-        public CcProject CodeCheckInput(string plc, List<string> names, bool withCode, List<CcBlock> blocks)
+        public CcProject CodeCheckInput(string plc, List<string> names, bool withCode, bool withXref, List<CcBlock> blocks)
         {
             var p = Plc(plc);
             var all = Blocks(p).ToList();
@@ -41,7 +43,20 @@ namespace ObneLio
                 project.Types.Add(new CcType { Name = t.Name, KnowHow = t.IsKnowHowProtected, Consistent = t.IsConsistent });
             foreach (var x in all.Where(x => names.Count == 0 || names.Contains(x.Block.Name, StringComparer.OrdinalIgnoreCase)))
                 blocks.Add(CheckBlock(p, x.Block, x.Folder, withCode));
+            if (withXref && project.WholePlc)
+            {
+                project.UnusedBlocks = all.Where(x => !(x.Block is OB) && !Used(x.Block.GetService<CrossReferenceService>(), x.Block.Name)).Select(x => x.Block.Name).ToList();
+                project.UnusedTypes = p.TypeGroup.Types.Where(t => !Used(t.GetService<CrossReferenceService>(), t.Name)).Select(t => t.Name).ToList();
+                project.UnusedTags = p.TagTableGroup.TagTables.SelectMany(t => t.Tags).Where(t => !Used(t.GetService<CrossReferenceService>(), t.Name)).Select(t => t.Name).ToList();
+            }
             return project;
+        }
+
+        /// <summary>Whether the object's own entry in its cross references has a "used by" location.</summary>
+        private static bool Used(CrossReferenceService xref, string name)
+        {
+            return xref.GetCrossReferences(CrossReferenceFilter.AllObjects).Sources.Where(s => s.Name == name)
+                .Any(s => s.References.Any(r => r.Locations.Any(l => l.ReferenceType == ReferenceType.UsedBy)));
         }
 
         private static CcBlock CheckBlock(PlcSoftware p, PlcBlock blk, string folder, bool withCode)

@@ -35,11 +35,10 @@ namespace ObneLio
             JObject config = c?.Type == JTokenType.String ? JObject.Parse((string)c) : c as JObject;
             List<CcActive> active = CodeCheckEngine.Resolve(config, Strs(a, "include"), Strs(a, "exclude"));
             bool code = active.Any(r => r.Rule.NeedsCode);
+            bool xref = active.Any(r => r.Rule.NeedsXref);
             var blocks = new List<CcBlock>();
-            CcProject p = Openness(s => s.CodeCheckInput(Str(a, "plc"), Strs(a, "blocks"), code, blocks));
+            CcProject p = Openness(s => s.CodeCheckInput(Str(a, "plc"), Strs(a, "blocks"), code, xref, blocks));
             CcRun run = CodeCheckEngine.Run(active, p, blocks);
-            foreach (var r in active.Where(r => r.Rule.NeedsXref))
-                run.Notes.Add("Rule " + r.Rule.Id + ": cross references are not read, so it reports nothing.");
             return new { plc = p.Plc, wholePlc = p.WholePlc, blocks = blocks.Count, findings = run.Findings.Select(f => f.ToJson()).ToList(), notes = run.Notes };
         }
 

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
 using Siemens.Engineering.Compiler;
+using Siemens.Engineering.CrossReference;
 using Siemens.Engineering.SW.ExternalSources;
 
 namespace Siemens.Engineering.SW.Blocks
@@ -141,10 +142,10 @@ namespace Siemens.Engineering.SW.Blocks
             Group = null;
         }
 
-        /// <summary>ICompilable compiles this block.</summary>
+        /// <summary>ICompilable compiles this block; CrossReferenceService gives its cross references.</summary>
         public T GetService<T>() where T : class, IEngineeringService
         {
-            return Group == null ? null : new Compilable(Group.Software, new object[] { this }) as T;
+            return Group == null ? null : new Compilable(Group.Software, new object[] { this }) as T ?? new CrossReferenceService(Group.Software, Name) as T;
         }
 
         internal static PlcBlock Create(string kind)

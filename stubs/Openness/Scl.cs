@@ -116,6 +116,13 @@ namespace Siemens.Engineering
             return list;
         }
 
+        /// <summary>The quoted names a unit's text uses after its own: blocks, data types, tags and constants (no members after '.' or '#').</summary>
+        internal static IEnumerable<string> Names(string text)
+        {
+            var tokens = Tokens(text);
+            return tokens.Skip(2).Where((t, k) => t.Quoted && tokens[k + 1].Text != "." && tokens[k + 1].Text != "#").Select(t => t.Text);
+        }
+
         /// <summary>
         /// Errors and warnings of one unit: unbalanced keywords, a missing BEGIN, names that are
         /// no block, data type, tag or constant, an empty code section.

@@ -6,18 +6,21 @@ using System.IO;
 using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
+using Siemens.Engineering.CrossReference;
 
 namespace Siemens.Engineering.SW.Tags
 {
     public sealed class PlcTagTableSystemGroup
     {
-        internal PlcTagTableSystemGroup(PlcSoftware software) { TagTables = new PlcTagTableComposition(); }
+        internal PlcTagTableSystemGroup(PlcSoftware software) { TagTables = new PlcTagTableComposition(software); }
         public PlcTagTableComposition TagTables { get; }
     }
 
     public sealed class PlcTagTableComposition : IEnumerable<PlcTagTable>
     {
         internal readonly List<PlcTagTable> Items = new List<PlcTagTable>();
+        internal readonly PlcSoftware Software;
+        internal PlcTagTableComposition(PlcSoftware software) { Software = software; }
         public int Count => Items.Count;
         public IEnumerator<PlcTagTable> GetEnumerator() => Items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => Items.GetEnumerator();
@@ -50,6 +53,7 @@ namespace Siemens.Engineering.SW.Tags
         }
 
         public string Name { get; }
+        internal PlcSoftware Software => _owner?.Software;
         /// <summary>TIA Portal's own table, which cannot be deleted.</summary>
         public bool IsDefault => Name == "Default tag table";
         public PlcTagComposition Tags { get; }
@@ -91,7 +95,7 @@ namespace Siemens.Engineering.SW.Tags
                 throw new EngineeringTargetInvocationException("The document holds no tag table (Document/SW.Tags.PlcTagTable with a Name).");
             var t = new PlcTagTable(owner, ProjectFiles.CheckName(name.Trim()));
             foreach (var e in top.Descendants().Where(e => e.Name.LocalName == "SW.Tags.PlcTag"))
-                t.Tags.Items.Add(new PlcTag { Name = Value(e, "Name"), DataTypeName = Value(e, "DataTypeName"), LogicalAddress = Value(e, "LogicalAddress") });
+                t.Tags.Items.Add(new PlcTag { Table = t, Name = Value(e, "Name"), DataTypeName = Value(e, "DataTypeName"), LogicalAddress = Value(e, "LogicalAddress") });
             foreach (var e in top.Descendants().Where(e => e.Name.LocalName == "SW.Tags.PlcUserConstant"))
                 t.UserConstants.Items.Add(new PlcUserConstant { Name = Value(e, "Name"), DataTypeName = Value(e, "DataTypeName"), Value = Value(e, "Value") });
             return t;
@@ -115,8 +119,15 @@ namespace Siemens.Engineering.SW.Tags
     {
         internal PlcTag() { }
         internal string DataTypeName;
+        internal PlcTagTable Table;
         public string Name { get; internal set; }
         public string LogicalAddress { get; internal set; }
+
+        /// <summary>CrossReferenceService gives the tag's cross references.</summary>
+        public T GetService<T>() where T : class, IEngineeringService
+        {
+            return Table.Software == null ? null : new CrossReferenceService(Table.Software, Name) as T;
+        }
     }
 
     public sealed class PlcUserConstantComposition : IEnumerable<PlcUserConstant>

@@ -3,19 +3,22 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using Siemens.Engineering.CrossReference;
 using Siemens.Engineering.SW.ExternalSources;
 
 namespace Siemens.Engineering.SW.Types
 {
     public sealed class PlcTypeSystemGroup
     {
-        internal PlcTypeSystemGroup(PlcSoftware software) { Types = new PlcTypeComposition(); }
+        internal PlcTypeSystemGroup(PlcSoftware software) { Types = new PlcTypeComposition(software); }
         public PlcTypeComposition Types { get; }
     }
 
     public sealed class PlcTypeComposition : IEnumerable<PlcType>
     {
         internal readonly List<PlcType> Items = new List<PlcType>();
+        internal readonly PlcSoftware Software;
+        internal PlcTypeComposition(PlcSoftware software) { Software = software; }
         public int Count => Items.Count;
         public IEnumerator<PlcType> GetEnumerator() => Items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => Items.GetEnumerator();
@@ -35,5 +38,11 @@ namespace Siemens.Engineering.SW.Types
         public bool IsKnowHowProtected => false;
 
         public void Delete() { _owner?.Items.Remove(this); _owner = null; }
+
+        /// <summary>CrossReferenceService gives the type's cross references.</summary>
+        public T GetService<T>() where T : class, IEngineeringService
+        {
+            return _owner == null ? null : new CrossReferenceService(_owner.Software, Name) as T;
+        }
     }
 }

@@ -252,9 +252,6 @@ namespace ObneLio.Tests
                     "doc.network|Conveyor|||Network 1 has no title.",
                 }, Rows(r));
                 Assert.Equal("Block 'Nope' not found in PLC_1.", Call(tools, "tia_code_check", new { blocks = new[] { "Nope" } }).Text);
-                r = JObject.Parse(ProjectTests.Ok(tools, "tia_code_check", new { include = new[] { "project.unused_object" } }));
-                Assert.Empty(r["findings"]);
-                Assert.Equal(new[] { "Rule project.unused_object: cross references are not read, so it reports nothing." }, r["notes"].Select(n => (string)n));
             }
         }
 
@@ -274,6 +271,31 @@ namespace ObneLio.Tests
                     "code.unused_local|FB_Check|13|spare|Temp 'spare' is declared but not used in the code.",
                     "scl.case_without_else|FB_Check|16||CASE without ELSE.",
                 }, Rows(r));
+            }
+        }
+
+        [Fact]
+        public void CodeCheck_UnusedObject_ReportsWhatNothingUses()
+        {
+            using (var env = new TestEnv())
+            {
+                env.Write("Sample/PLC_1/PLC tags/Extra.xml", "<Document><SW.Tags.PlcTagTable ID='0'><AttributeList><Name>Extra</Name></AttributeList><ObjectList>"
+                    + "<SW.Tags.PlcTag ID='1'><AttributeList><Name>Used_Tag</Name></AttributeList></SW.Tags.PlcTag>"
+                    + "<SW.Tags.PlcTag ID='2'><AttributeList><Name>Unused_Tag</Name></AttributeList></SW.Tags.PlcTag></ObjectList></SW.Tags.PlcTagTable></Document>");
+                var tools = ProjectTests.Open(env, out _);
+                ProjectTests.Ok(tools, "tia_import_source", new { source =
+                    "TYPE \"UDT_Used\"\nSTRUCT\n x : Bool;\nEND_STRUCT;\nEND_TYPE\nTYPE \"UDT_Unused\"\nSTRUCT\n x : Bool;\nEND_STRUCT;\nEND_TYPE\n"
+                    + "FUNCTION \"FC_Called\" : Void\nBEGIN\nEND_FUNCTION\nFUNCTION \"FC_Unused\" : Void\nBEGIN\nEND_FUNCTION\n"
+                    + "ORGANIZATION_BLOCK \"Cycle\"\nVAR_TEMP\n u : \"UDT_Used\";\nEND_VAR\nBEGIN\n#u.x := \"Used_Tag\";\n\"FC_Called\"();\nEND_ORGANIZATION_BLOCK\n" });
+                Standard(tools);
+                var r = JObject.Parse(ProjectTests.Ok(tools, "tia_code_check", new { include = new[] { "project.unused_object" } }));
+                Assert.Equal(new[]
+                {
+                    "project.unused_object|FC_Unused|||Block is not used (no call / instance / access).",
+                    "project.unused_object|UDT_Unused|||PLC data type is not used.",
+                    "project.unused_object|Unused_Tag|||Tag is not used.",
+                }, Rows(r));
+                Assert.Empty(r["notes"]);
             }
         }
 
