@@ -109,6 +109,9 @@ namespace Siemens.Engineering
                     while (i + 1 < s.Length && (char.IsLetterOrDigit(s[i + 1]) || s[i + 1] == '_')) i++;
                     char before = start > 0 ? s[start - 1] : ' ';
                     list.Add(new Token { Text = s.Substring(start, i - start + 1).ToUpperInvariant(), Line = line, Keyword = before != '#' && before != '.' });
+                    // TITLE = runs to the end of the line, like a comment
+                    if (list[list.Count - 1].Text == "TITLE" && Regex.IsMatch(s.Substring(i + 1), @"^[ \t]*="))
+                        i = (s.IndexOf('\n', i) < 0 ? s.Length : s.IndexOf('\n', i)) - 1;
                     continue;
                 }
                 list.Add(new Token { Text = c.ToString(), Line = line });
