@@ -187,6 +187,31 @@ namespace ObneLio.Tests
         }
 
         [Fact]
+        public void Suggest_takes_a_two_line_comment_of_a_csv_and_an_xlsx_tag_list_as_one_tag()
+        {
+            using (var env = new TestEnv())
+            {
+                var tools = Pro();
+                string register = Register(env, tools);
+                string csv = env.Write("tags.csv", "Name;Data Type;Logical Address;Comment\nLevel_High;Bool;%I0.0;\"Tank level high\nlevel switch see drawing E12\"\n");
+                string xlsx = Path.Combine(env.Root, "tags.xlsx");
+                using (var wb = new ClosedXML.Excel.XLWorkbook())
+                {
+                    var ws = wb.Worksheets.Add("Tags");
+                    string[][] rows = { new[] { "Name", "Data Type", "Logical Address", "Comment" }, new[] { "Level_High", "Bool", "%I0.0", "Tank level high\nlevel switch see drawing E12" } };
+                    for (int r = 0; r < 2; r++) for (int c = 0; c < 4; c++) ws.Cell(r + 1, c + 1).Value = rows[r][c];
+                    wb.SaveAs(xlsx);
+                }
+                foreach (string tags in new[] { csv, xlsx })
+                {
+                    var c = Call(tools, new { action = "suggest", register, id = "TANK-3.1-R01", tags })["candidate_tags"].Single();
+                    Assert.Equal("Level_High", (string)c["name"]);
+                    Assert.Equal("Tank level high\nlevel switch see drawing E12", (string)c["comment"]);
+                }
+            }
+        }
+
+        [Fact]
         public void Suggest_gives_a_test_skeleton_with_candidate_tags_for_a_requirement()
         {
             using (var env = new TestEnv())

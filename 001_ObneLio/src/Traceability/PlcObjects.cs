@@ -124,9 +124,16 @@ namespace ObneLio.Traceability
         /// </summary>
         internal static List<TagInfo> TagsFromCsv(string text)
         {
-            // Blank and whitespace-only lines are removed before the header is chosen, so leading
-            // empty lines do not become the header.
-            List<string> lines = text.Replace("\r\n", "\n").Split('\n').Where(l => l.Trim().Length > 0).ToList();
+            // A line break inside a quoted field does not end the row: while a row has an odd number
+            // of quotes, the next line is joined to it. Blank and whitespace-only rows are then
+            // removed before the header is chosen, so leading empty lines do not become the header.
+            List<string> lines = new List<string>();
+            foreach (string l in text.Replace("\r\n", "\n").Split('\n'))
+            {
+                if (lines.Count > 0 && lines[lines.Count - 1].Count(c => c == '"') % 2 == 1) lines[lines.Count - 1] += "\n" + l;
+                else lines.Add(l);
+            }
+            lines = lines.Where(l => l.Trim().Length > 0).ToList();
             if (lines.Count == 0)
             {
                 return new List<TagInfo>();
@@ -221,9 +228,10 @@ namespace ObneLio.Traceability
                 {
                     // Every row is padded to the last used column of the sheet, so column
                     // positions match the header even when a row's trailing cells are empty. Tabs
-                    // inside cells become spaces so they cannot split a field.
+                    // inside cells become spaces so they cannot split a field, and a cell with a
+                    // line break is quoted so the break stays in the field.
                     sb.Append(string.Join("\t", row.Cells(1, Math.Max(1, ws.LastColumnUsed()?.ColumnNumber() ?? 1))
-                        .Select(c => c.GetString().Replace("\t", " ")))).Append('\n');
+                        .Select(c => c.GetString().Replace("\t", " ")).Select(v => v.Contains("\n") ? "\"" + v.Replace("\"", "\"\"") + "\"" : v))).Append('\n');
                 }
                 // The sheet text is always tab-joined, and for a header with several columns tab
                 // wins the delimiter count.
