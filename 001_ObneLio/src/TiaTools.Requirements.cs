@@ -117,6 +117,10 @@ namespace ObneLio
             RequirementSet.Diff diff = set.Merge(fresh, now);
             set.Source = source;
             set.Options = o.ToJson();
+            // The outline as read: each numbered section of the spec with its title, or why it was left out.
+            set.Outline = new JObject();
+            foreach (SpecBlock b in doc.Blocks.Where(b => b.Kind == "heading" && b.Number != null))
+                set.Outline[b.Number] = RequirementExtractor.InSections(b.Number, o.Sections) ? b.Text : "not in sections";
             set.History.Add(new JObject { ["utc"] = now, ["file"] = source["file"], ["sha256"] = source["sha256"], ["added"] = diff.Added.Count,
                 ["changed"] = diff.Changed.Count, ["removed"] = diff.Removed.Count, ["restored"] = diff.Restored.Count });
             set.Save(path);

@@ -175,6 +175,23 @@ namespace ObneLio.Tests
         }
 
         [Fact]
+        public void Matrix_tells_a_reference_to_a_section_of_the_outline_without_requirements_from_an_unknown_one()
+        {
+            using (var env = new TestEnv())
+            {
+                var tools = Pro();
+                string register = Register(env, tools);
+                Assert.Equal("{\"1\":\"Tank\",\"3.1\":\"Pumps\"}", Call(tools, new { action = "summary", register })["outline"].ToString(Newtonsoft.Json.Formatting.None));
+                string suite = env.Write("s.json", "{\"format\":\"obnelio-test-suite\",\"version\":1,\"suite\":{\"name\":\"tank\",\"requirements_file\":\"tank.requirements.json\"}," +
+                    "\"tests\":[{\"id\":\"T1\",\"requirements\":[\"TANK-1\",\"9\"],\"steps\":[{\"wait_ms\":1}]}]}");
+                var gaps = JObject.Parse(File.ReadAllText((string)Call(tools, new { action = "matrix", suite, formats = new[] { "md" } })["files"][0]))["traceability"]["gaps"];
+                var row = gaps["refs_to_sections_without_requirements"].Single();
+                Assert.Equal(new[] { "T1", "TANK-1", "Tank" }, new[] { (string)row["test"], (string)row["ref"], (string)row["status"] });
+                Assert.Equal("9", (string)gaps["unknown_refs"].Single()["ref"]);
+            }
+        }
+
+        [Fact]
         public void Matrix_takes_catalog_ids_differing_in_case_once()
         {
             using (var env = new TestEnv())
