@@ -735,9 +735,9 @@ namespace ObneLio.Traceability
             File.WriteAllBytes(dataPath, canon);
             files.Add(dataPath);
 
-            // Format names are trimmed, lower-cased and deduplicated, so " HTML" and "html"
-            // produce one file.
-            foreach (string fmt in formats.Select(x => x.Trim().ToLowerInvariant()).Distinct())
+            // Format names are trimmed, lower-cased, "markdown" is taken as "md", and then
+            // deduplicated, so " HTML" and "html", or "md" and "markdown", produce one file.
+            foreach (string fmt in formats.Select(x => x.Trim().ToLowerInvariant()).Select(x => x == "markdown" ? "md" : x).Distinct())
             {
                 // "markdown" is written to the .md extension. Every other format uses its name as
                 // the extension.
