@@ -175,6 +175,23 @@ namespace ObneLio.Tests
         }
 
         [Fact]
+        public void Matrix_tells_a_reference_to_a_section_of_the_outline_without_requirements_from_an_unknown_one()
+        {
+            using (var env = new TestEnv())
+            {
+                var tools = Pro();
+                string register = Register(env, tools);
+                Assert.Equal("{\"1\":\"Tank\",\"3.1\":\"Pumps\"}", Call(tools, new { action = "summary", register })["outline"].ToString(Newtonsoft.Json.Formatting.None));
+                string suite = env.Write("s.json", "{\"format\":\"obnelio-test-suite\",\"version\":1,\"suite\":{\"name\":\"tank\",\"requirements_file\":\"tank.requirements.json\"}," +
+                    "\"tests\":[{\"id\":\"T1\",\"requirements\":[\"TANK-1\",\"9\"],\"steps\":[{\"wait_ms\":1}]}]}");
+                var gaps = JObject.Parse(File.ReadAllText((string)Call(tools, new { action = "matrix", suite, formats = new[] { "md" } })["files"][0]))["traceability"]["gaps"];
+                var row = gaps["refs_to_sections_without_requirements"].Single();
+                Assert.Equal(new[] { "T1", "TANK-1", "Tank" }, new[] { (string)row["test"], (string)row["ref"], (string)row["status"] });
+                Assert.Equal("9", (string)gaps["unknown_refs"].Single()["ref"]);
+            }
+        }
+
+        [Fact]
         public void Matrix_takes_catalog_ids_differing_in_case_once()
         {
             using (var env = new TestEnv())
@@ -183,6 +200,31 @@ namespace ObneLio.Tests
                 Register(env, tools);
                 string suite = SuiteWithRun(env, "\"requirements\":[\"CAT-1\",\"cat-1\"],");
                 Assert.Equal(3, (int)Call(tools, new { action = "matrix", suite, formats = new[] { "md" } })["summary"]["requirements"]);
+            }
+        }
+
+        [Fact]
+        public void Suggest_takes_a_two_line_comment_of_a_csv_and_an_xlsx_tag_list_as_one_tag()
+        {
+            using (var env = new TestEnv())
+            {
+                var tools = Pro();
+                string register = Register(env, tools);
+                string csv = env.Write("tags.csv", "Name;Data Type;Logical Address;Comment\nLevel_High;Bool;%I0.0;\"Tank level high\nlevel switch see drawing E12\"\n");
+                string xlsx = Path.Combine(env.Root, "tags.xlsx");
+                using (var wb = new ClosedXML.Excel.XLWorkbook())
+                {
+                    var ws = wb.Worksheets.Add("Tags");
+                    string[][] rows = { new[] { "Name", "Data Type", "Logical Address", "Comment" }, new[] { "Level_High", "Bool", "%I0.0", "Tank level high\nlevel switch see drawing E12" } };
+                    for (int r = 0; r < 2; r++) for (int c = 0; c < 4; c++) ws.Cell(r + 1, c + 1).Value = rows[r][c];
+                    wb.SaveAs(xlsx);
+                }
+                foreach (string tags in new[] { csv, xlsx })
+                {
+                    var c = Call(tools, new { action = "suggest", register, id = "TANK-3.1-R01", tags })["candidate_tags"].Single();
+                    Assert.Equal("Level_High", (string)c["name"]);
+                    Assert.Equal("Tank level high\nlevel switch see drawing E12", (string)c["comment"]);
+                }
             }
         }
 
