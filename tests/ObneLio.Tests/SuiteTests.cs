@@ -82,7 +82,7 @@ namespace ObneLio.Tests
                 Assert.Equal("t_ms,IW_level,model:T1.level_m\n0,0,0\n500,4,0.005\n1000,9,0.01\n1500,14,0.015\n", File.ReadAllText(Path.Combine(dir, "traces", "t1.csv")));
 
                 var data = SuiteReport.BuildData(run, s, DateTime.UtcNow);
-                var files = SuiteReport.Write(data, dir, new[] { "html", "md", "xlsx" }).files;
+                var files = SuiteReport.Write(data, dir, new[] { "html", "md", "xlsx", "markdown" }).files;
                 Assert.Equal(new[] { "charts/t1.svg", "charts/t2.svg", "report-data.json", "report.html", "report.md", "report.xlsx" },
                     files.Select(f => f.Substring(dir.Length + 1).Replace('\\', '/')).OrderBy(f => f, StringComparer.Ordinal));
                 Assert.Equal("PASSED WITH KNOWN DEVIATIONS", (string)data["verdict"]);

@@ -832,9 +832,9 @@ namespace ObneLio.TestSuites
             File.WriteAllBytes(dataPath, canon);
             files.Add(dataPath);
 
-            // Distinct means "md" plus "markdown" writes report.md once. An unknown format throws
+            // "markdown" is taken as "md", so with Distinct "md" plus "markdown" writes report.md once. An unknown format throws
             // only after the data file and charts are already on disk.
-            foreach (var f in fmts.Distinct())
+            foreach (var f in fmts.Select(x => x == "markdown" ? "md" : x).Distinct())
             {
                 switch (f)
                 {
