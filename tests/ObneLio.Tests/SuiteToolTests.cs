@@ -157,6 +157,22 @@ namespace ObneLio.Tests
         }
 
         [Fact]
+        public void Test_suite_run_ends_a_test_whose_plant_model_drives_a_missing_tag_as_error_and_restores_the_mode()
+        {
+            using (var env = new TestEnv())
+            {
+                var tools = Pro(env);
+                string instance = Instance(tools);
+                string suite = env.Write("s.json", "{\"format\":\"obnelio-test-suite\",\"version\":1,\"suite\":{\"name\":\"tank\",\"plcsim_instance\":\"" + instance +
+                    "\",\"plant_model\":" + Tank.Replace("IW_level", "IW_lvl") + "},\"tests\":[{\"id\":\"t1\",\"steps\":[{\"wait_ms\":100}]}]}");
+                var t = Call(tools, "tia_test_suite", new { action = "run", suite })["tests"].Single();
+                Assert.Equal("ERROR", (string)t["status"]);
+                Assert.StartsWith("could not start the test: PLCSIM Read failed: DoesNotExist", (string)t["error"]);
+                Assert.Equal("Default", (string)Call(tools, "tia_plcsim_instances", new { action = "info", name = instance })["operating_mode"]);
+            }
+        }
+
+        [Fact]
         public void Test_suite_abort_ends_a_paused_run_also_after_a_restart_with_its_tests_not_run()
         {
             using (var env = new TestEnv())

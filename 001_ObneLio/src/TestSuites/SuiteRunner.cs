@@ -245,7 +245,10 @@ namespace ObneLio.TestSuites
             cur.TestStartVirtualMs = _target.VirtualMs;
             cur.TestStartCycles = _target.Cycles;
             var ctx = Ctx(test);
-            foreach (var h in _hooks) h.OnTestStart(ctx);
+            // A failing start hook, e.g. a plant model driving a tag the PLC lacks, ends the test
+            // the same way, so FinishTest still restores the operating mode.
+            try { foreach (var h in _hooks) h.OnTestStart(ctx); }
+            catch (Exception e) { r.Error = r.Error ?? "could not start the test: " + e.Message; cur.StepIndex = test.Steps.Count; }
         }
 
         private HookContext Ctx(ExpandedTest t) => new HookContext { Target = _target, Test = t, Run = _run };
