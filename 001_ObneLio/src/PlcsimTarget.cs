@@ -58,6 +58,7 @@ namespace ObneLio.Targets
             // The tag list may have changed with a download since the last test.
             PlcsimApi.Call(_inst, "UpdateTagList");
             _io.Types.Clear();
+            if (Math.Round(_cycleMs * 1e6) > uint.MaxValue) throw new ArgumentException("cycle time " + _cycleMs + " ms is above the limit of PLCSIM Advanced, 4294.967 ms (" + uint.MaxValue + " ns).");
             PlcsimApi.Set(_inst, "OverwrittenMinimalCycleTime_ns", (uint)Math.Min(uint.MaxValue, Math.Round(_cycleMs * 1e6)));
             PlcsimApi.Set(_inst, "OperatingMode", "SingleStep_CT");
         }
