@@ -222,7 +222,7 @@ namespace ObneLio
                 };
                 Describe(run, suite, tests);
                 run.Target["instance"] = instance;
-                var target = new PlcsimTarget(instance);
+                var target = new PlcsimTarget(instance, _plcsimWatch);
                 if (suite.IdentityTags.Count > 0)
                 {
                     run.Identity = new Dictionary<string, JToken>();
@@ -437,7 +437,7 @@ namespace ObneLio
             PlantModel model = a["plant_model"] != null ? LoadModel(a["plant_model"], dir, null) : null;
             var hook = new PlainTestHook(model, Strings(a, "trace") ?? new List<string>(), a["trace_ms"] != null ? SuiteDuration.Ms(a["trace_ms"]) : 1000);
             var run = new RunRecord { Planned = tests.Select(t => t.Id).ToList() };
-            var runner = new SuiteRunner(tests, new PlcsimTarget(instance), run, null, new ISuiteHook[] { hook }, suite.AllowOutputs);
+            var runner = new SuiteRunner(tests, new PlcsimTarget(instance, _plcsimWatch), run, null, new ISuiteHook[] { hook }, suite.AllowOutputs);
             double budget = (double?)a["time_budget_s"] ?? 120;
             string aborted = null;
             if (runner.Run(DateTime.UtcNow.AddSeconds(budget)) == SuiteRunner.Outcome.Paused)
