@@ -217,7 +217,7 @@ namespace ObneLio.Tests
             {
                 var tools = Pro(env);
                 string instance = Instance(tools);
-                string plain = env.Write("plain/fill.json", "{\"id\":\"fill\",\"steps\":[{\"set\":{\"Fill\":36}},{\"wait_ms\":1000},{\"expect\":{\"IW_level\":{\"value\":2010,\"tolerance\":5}}}]}");
+                string plain = env.Write("plain/fill.json", "{\"id\":\"fill\",\"steps\":[{\"comment\":\"open the valve\",\"set\":{\"Fill\":36}},{\"wait_ms\":\"1s\"},{\"expect\":{\"IW_level\":{\"value\":2010,\"tolerance\":5}}}]}");
                 var r = Call(tools, "tia_plcsim_test", new { instance, test = plain, plant_model = Tank, trace = new[] { "IW_level", "model:T1.level_m" }, trace_ms = 500 });
                 Assert.Equal("PASS", (string)r["status"]);
                 Assert.Equal(new[] { "trace_fill.csv", "trace_fill.svg" }, r["trace"].Select(f => Path.GetFileName((string)f)));

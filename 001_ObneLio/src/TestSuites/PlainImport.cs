@@ -120,8 +120,8 @@ namespace ObneLio.TestSuites
                 }
                 foreach (PlainTest t in conv)
                 {
-                    // byId keeps the original, unsplit steps. The validation below compares them
-                    // with the expanded steps of the converted suite.
+                    // byId keeps the original, unsplit steps. The validation below expands them the
+                    // same way as the converted suite and compares the two.
                     byId[t.Id] = t.Steps;
                     JObject st = new JObject { ["id"] = t.Id };
                     string nm = (string)t.Raw["name"]; if (nm != null && nm != t.Id) st["name"] = nm;
@@ -159,16 +159,19 @@ namespace ObneLio.TestSuites
             suite["tests"] = tests;
             rep.Tests = tests.Count;
 
-            // validate: parse + expand the result and compare with the original steps
+            // validate: parse + expand the result and compare with the original steps, expanded the same way
             Suite converted = Suite.Parse((JObject)suite.DeepClone(), Environment.CurrentDirectory, null);
             List<ExpandedTest> converted2 = converted.Expand();
+            Suite original = Suite.Parse((JObject)suite.DeepClone(), Environment.CurrentDirectory, null);
+            foreach (JObject t in original.Tests) t["steps"] = new JArray(byId[(string)t["id"]]);
+            var expanded = original.Expand().ToDictionary(t => t.Id, t => t.Steps.Select(s => s.Step).ToList());
             foreach (SuiteProblem p in converted.Problems.Where(p => p.Severity == "error")) rep.NotEquivalent.Add("suite problem: " + p);
             foreach (ExpandedTest ev in converted2)
             {
                 List<JObject> orig;
                 // Expanded tests whose id has no original, such as matrix variants with derived
                 // ids, are skipped and not compared.
-                if (!byId.TryGetValue(ev.Id, out orig)) continue;
+                if (!expanded.TryGetValue(ev.Id, out orig)) continue;
                 List<string> a = orig.Select(Canon).ToList(), b = ev.Steps.Select(s => Canon(s.Step)).ToList();
                 if (a.Count != b.Count) { rep.NotEquivalent.Add(ev.Id + ": " + a.Count + " steps originally, " + b.Count + " after conversion"); continue; }
                 // Only the first differing step of each test is reported.
