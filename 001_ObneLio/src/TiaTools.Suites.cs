@@ -471,7 +471,7 @@ namespace ObneLio
                 name = s.Name, type = s.Type, ok = s.Ok, error = s.Error, values = s.Values, cycles = s.Cycles, elapsedMs = s.VirtualMs,
                 observed = s.Observed?.ToDictionary(o => o.Key, o => new { value = o.Value.Value, expected = o.Value.Expected, tolerance = o.Value.Tolerance, ok = o.Value.Ok, why = o.Value.Why }),
             }).Cast<object>().ToList();
-            if (r.Error != null && aborted == null) details.Add(new { type = "error", ok = false, error = r.Error });
+            if (r.Error != null) details.Add(new { type = "error", ok = false, error = r.Error });
             return (JObject)NoNull(new
             {
                 test = r.Id, instance, status = r.Status, wallMs = r.WallMs, virtualMs = r.VirtualMs, cycles = r.Cycles, aborted, note = r.Note, details,

@@ -211,7 +211,7 @@ namespace ObneLio.Tests
         }
 
         [Fact]
-        public void Plcsim_test_result_is_read_back_by_import_results_of_the_imported_suite()
+        public void Plcsim_test_with_comments_and_a_duration_is_read_back_by_import_results_and_an_aborted_one_as_not_passed()
         {
             using (var env = new TestEnv())
             {
@@ -228,6 +228,10 @@ namespace ObneLio.Tests
                 var run = Call(tools, "tia_test_suite", new { action = "import_results", suite, folder = Path.Combine(env.Root, "plain") });
                 Assert.Equal("recorded", (string)run["source"]);
                 Assert.Equal("PASS", (string)run["tests"].Single()["status"]);
+
+                Call(tools, "tia_plcsim_test", new { instance, test = plain, time_budget_s = 0 });
+                run = Call(tools, "tia_test_suite", new { action = "import_results", suite, folder = Path.Combine(env.Root, "plain") });
+                Assert.Equal("ERROR", (string)run["tests"].Single()["status"]);
             }
         }
     }
