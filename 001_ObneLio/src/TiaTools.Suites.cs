@@ -222,7 +222,7 @@ namespace ObneLio
                 };
                 Describe(run, suite, tests);
                 run.Target["instance"] = instance;
-                var target = new PlcsimTarget(instance);
+                var target = new PlcsimTarget(instance, _plcsimWatch);
                 if (suite.IdentityTags.Count > 0)
                 {
                     run.Identity = new Dictionary<string, JToken>();
@@ -437,7 +437,7 @@ namespace ObneLio
             PlantModel model = a["plant_model"] != null ? LoadModel(a["plant_model"], dir, null) : null;
             var hook = new PlainTestHook(model, Strings(a, "trace") ?? new List<string>(), a["trace_ms"] != null ? SuiteDuration.Ms(a["trace_ms"]) : 1000);
             var run = new RunRecord { Planned = tests.Select(t => t.Id).ToList() };
-            var runner = new SuiteRunner(tests, new PlcsimTarget(instance), run, null, new ISuiteHook[] { hook }, suite.AllowOutputs);
+            var runner = new SuiteRunner(tests, new PlcsimTarget(instance, _plcsimWatch), run, null, new ISuiteHook[] { hook }, suite.AllowOutputs);
             double budget = (double?)a["time_budget_s"] ?? 120;
             string aborted = null;
             if (runner.Run(DateTime.UtcNow.AddSeconds(budget)) == SuiteRunner.Outcome.Paused)
@@ -471,7 +471,7 @@ namespace ObneLio
                 name = s.Name, type = s.Type, ok = s.Ok, error = s.Error, values = s.Values, cycles = s.Cycles, elapsedMs = s.VirtualMs,
                 observed = s.Observed?.ToDictionary(o => o.Key, o => new { value = o.Value.Value, expected = o.Value.Expected, tolerance = o.Value.Tolerance, ok = o.Value.Ok, why = o.Value.Why }),
             }).Cast<object>().ToList();
-            if (r.Error != null && aborted == null) details.Add(new { type = "error", ok = false, error = r.Error });
+            if (r.Error != null) details.Add(new { type = "error", ok = false, error = r.Error });
             return (JObject)NoNull(new
             {
                 test = r.Id, instance, status = r.Status, wallMs = r.WallMs, virtualMs = r.VirtualMs, cycles = r.Cycles, aborted, note = r.Note, details,

@@ -157,6 +157,22 @@ namespace ObneLio.Tests
         }
 
         [Fact]
+        public void Test_suite_run_ends_a_test_whose_plant_model_drives_a_missing_tag_as_error_and_restores_the_mode()
+        {
+            using (var env = new TestEnv())
+            {
+                var tools = Pro(env);
+                string instance = Instance(tools);
+                string suite = env.Write("s.json", "{\"format\":\"obnelio-test-suite\",\"version\":1,\"suite\":{\"name\":\"tank\",\"plcsim_instance\":\"" + instance +
+                    "\",\"plant_model\":" + Tank.Replace("IW_level", "IW_lvl") + "},\"tests\":[{\"id\":\"t1\",\"steps\":[{\"wait_ms\":100}]}]}");
+                var t = Call(tools, "tia_test_suite", new { action = "run", suite })["tests"].Single();
+                Assert.Equal("ERROR", (string)t["status"]);
+                Assert.StartsWith("could not start the test: PLCSIM Read failed: DoesNotExist", (string)t["error"]);
+                Assert.Equal("Default", (string)Call(tools, "tia_plcsim_instances", new { action = "info", name = instance })["operating_mode"]);
+            }
+        }
+
+        [Fact]
         public void Test_suite_abort_ends_a_paused_run_also_after_a_restart_with_its_tests_not_run()
         {
             using (var env = new TestEnv())
@@ -195,13 +211,13 @@ namespace ObneLio.Tests
         }
 
         [Fact]
-        public void Plcsim_test_result_is_read_back_by_import_results_of_the_imported_suite()
+        public void Plcsim_test_with_comments_and_a_duration_is_read_back_by_import_results_and_an_aborted_one_as_not_passed()
         {
             using (var env = new TestEnv())
             {
                 var tools = Pro(env);
                 string instance = Instance(tools);
-                string plain = env.Write("plain/fill.json", "{\"id\":\"fill\",\"steps\":[{\"set\":{\"Fill\":36}},{\"wait_ms\":1000},{\"expect\":{\"IW_level\":{\"value\":2010,\"tolerance\":5}}}]}");
+                string plain = env.Write("plain/fill.json", "{\"id\":\"fill\",\"steps\":[{\"comment\":\"open the valve\",\"set\":{\"Fill\":36}},{\"wait_ms\":\"1s\"},{\"expect\":{\"IW_level\":{\"value\":2010,\"tolerance\":5}}}]}");
                 var r = Call(tools, "tia_plcsim_test", new { instance, test = plain, plant_model = Tank, trace = new[] { "IW_level", "model:T1.level_m" }, trace_ms = 500 });
                 Assert.Equal("PASS", (string)r["status"]);
                 Assert.Equal(new[] { "trace_fill.csv", "trace_fill.svg" }, r["trace"].Select(f => Path.GetFileName((string)f)));
@@ -212,6 +228,10 @@ namespace ObneLio.Tests
                 var run = Call(tools, "tia_test_suite", new { action = "import_results", suite, folder = Path.Combine(env.Root, "plain") });
                 Assert.Equal("recorded", (string)run["source"]);
                 Assert.Equal("PASS", (string)run["tests"].Single()["status"]);
+
+                Call(tools, "tia_plcsim_test", new { instance, test = plain, time_budget_s = 0 });
+                run = Call(tools, "tia_test_suite", new { action = "import_results", suite, folder = Path.Combine(env.Root, "plain") });
+                Assert.Equal("ERROR", (string)run["tests"].Single()["status"]);
             }
         }
     }
