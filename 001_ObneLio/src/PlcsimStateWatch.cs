@@ -25,7 +25,7 @@ namespace ObneLio
         public int Capacity = 500;
 
         // Step freezes are not transitions: kept as timestamps only, never in the log.
-        private readonly List<DateTime> _freezeSteps = new List<DateTime>();
+        private readonly Queue<DateTime> _freezeSteps = new Queue<DateTime>();
         public int FreezeCapacity = 200000;
 
         /// <summary>Subscribes to the event of an instance; safe to call repeatedly.</summary>
@@ -84,8 +84,8 @@ namespace ObneLio
             {
                 // Freezes keep only their timestamp, trimmed from the oldest end to
                 // FreezeCapacity, and never displace transitions in the log.
-                if (t.IsStepFreeze) { _freezeSteps.Add(t.SeenUtc);
-                    if (_freezeSteps.Count > FreezeCapacity) _freezeSteps.RemoveRange(0, _freezeSteps.Count - FreezeCapacity);
+                if (t.IsStepFreeze) { _freezeSteps.Enqueue(t.SeenUtc);
+                    while (_freezeSteps.Count > FreezeCapacity) _freezeSteps.Dequeue();
                     return; }
                 // The log keeps the newest Capacity entries; with Capacity 500 the 501st add drops
                 // the oldest.
