@@ -33,7 +33,7 @@ namespace ObneLio
             string action = Str(a, "action") ?? "query";
             var filter = new AuditFilter
             {
-                FromUtc = Utc(Str(a, "from")), ToUtc = Utc(Str(a, "to")),
+                FromUtc = Utc(a, "from"), ToUtc = Utc(a, "to"),
                 Tool = Str(a, "tool"), Kind = Str(a, "kind"), Result = Str(a, "result"), Text = Str(a, "text"),
             };
             if (action == "verify")
@@ -60,8 +60,11 @@ namespace ObneLio
             };
         }
 
-        private static DateTime? Utc(string s)
+        private static DateTime? Utc(JObject a, string key)
         {
+            // Json.NET has already read an ISO date string as a Date token: an unspecified kind counts as UTC.
+            if (a[key]?.Type == JTokenType.Date) { DateTime d = (DateTime)a[key]; return d.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(d, DateTimeKind.Utc) : d.ToUniversalTime(); }
+            string s = Str(a, key);
             if (s == null) return null;
             return DateTime.Parse(s, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
         }

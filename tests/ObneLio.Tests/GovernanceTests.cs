@@ -69,6 +69,8 @@ namespace ObneLio.Tests
                 Assert.True((bool)q["more"]);
                 Assert.Equal(new long[] { 3 }, Call(tools, "tia_audit", "{kind:'delete'}")["records"].Select(r => (long)r["seq"]));
                 Assert.Equal(0, (int)Call(tools, "tia_audit", "{from:'2999-01-01'}")["shown"]);
+                string ts = ((DateTime)q["records"][0]["ts"]).ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+                Assert.Contains(4L, Call(tools, "tia_audit", "{to:'" + ts + "'}")["records"].Select(r => (long)r["seq"]));
                 Assert.True((bool)Call(tools, "tia_audit", "{action:'verify'}")["ok"]);
 
                 string csv = Path.Combine(env.Root, "out", "audit.csv");
