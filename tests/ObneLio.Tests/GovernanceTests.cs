@@ -79,6 +79,8 @@ namespace ObneLio.Tests
                     File.ReadAllLines(csv)[0].TrimStart('\uFEFF'));
 
                 string month = Directory.GetFiles(Path.Combine(env.DataDir, "audit"), "audit-*.jsonl").Single();
+                ToolOutcome over = tools.CallGoverned("tia_audit", JObject.Parse("{action:'export',path:'" + month.Replace("\\", "/") + "'}"), new AuditRecord { Kind = "read" });
+                Assert.True(over.Refused && over.Text.StartsWith("Refused by ObneLio: argument 'path' points at"), over.Text);
                 var lines = File.ReadAllLines(month);
                 lines[1] = lines[1].Replace("tia_profile", "tia_prXfile");
                 File.WriteAllText(month, string.Join("\n", lines) + "\n");

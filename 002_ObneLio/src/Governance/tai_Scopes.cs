@@ -39,7 +39,7 @@ namespace ObneLio.Governance
     /// </summary>
     internal static class PathCanon
     {
-        /// <summary>True when the string is an absolute path with a drive letter or in UNC form.</summary>
+        /// <summary>True when the string is an absolute path with a drive letter or in UNC form, or a rooted path of this platform ("/x" under Mono).</summary>
         /// <remarks>IsPathRooted alone would also accept a drive-less "\x"; a drive letter or UNC form is required in addition.</remarks>
         public static bool IsRootedLike(string p)
         {
@@ -49,7 +49,7 @@ namespace ObneLio.Governance
                 // A drive-relative "C:x" also passes this check, because only the colon position
                 // is tested.
                 return Path.IsPathRooted(p)
-                    && (p.StartsWith("\\\\") || p.StartsWith("//") || (p.Length >= 2 && p[1] == ':'));
+                    && (p.StartsWith("\\\\") || p.StartsWith("//") || (p.Length >= 2 && p[1] == ':') || Path.DirectorySeparatorChar == '/' && p[0] == '/');
             }
             catch { return false; }
         }
@@ -66,6 +66,8 @@ namespace ObneLio.Governance
                 // peel syntax that is not part of the name: surrounding quotes, forward slashes and the
                 // "\\?\"/"\\.\" prefixes. An extended-length "\\?\UNC\host\share\x" means "\\host\share\x".
                 string p = path.Trim().Trim('"').Replace('/', '\\');
+                // a rooted path of this platform ("/home/x" under Mono) is taken as its full path, in the '\' form compared below
+                if (Path.DirectorySeparatorChar == '/' && p.StartsWith("\\") && !p.StartsWith("\\\\")) return Path.GetFullPath(p.Replace('\\', '/')).Replace('/', '\\').TrimEnd('\\');
                 // Substring(8) drops "\\?\UNC\" and the "\\" is put back, turning it into the
                 // ordinary UNC form.
                 if (p.StartsWith("\\\\?\\UNC\\", StringComparison.OrdinalIgnoreCase)) p = "\\\\" + p.Substring(8);
