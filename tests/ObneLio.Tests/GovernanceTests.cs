@@ -242,7 +242,8 @@ namespace ObneLio.Tests
                 ChangeSet pending = am.Request("s", "c", "stdio", "P.ap21", "tia_delete", "delete", JObject.Parse("{\"kind\":\"block\",\"name\":\"Main\"}"), false, null, out existing);
                 clock += TimeSpan.FromMinutes(31);
                 Assert.Equal("the request has expired", prompt.Decide(new ApprovalDecision { Approved = true, PhysicalInput = true }));
-                Assert.Equal(new[] { "expired", "expired" }, new[] { pending.Status, pending.Calls[0].Result });
+                ChangeSet saved = new ChangeSetManager(Path.Combine(env.Root, "cs"), null).Get(pending.Id);
+                Assert.Equal(new[] { "expired", "expired" }, new[] { saved.Status, saved.Calls[0].Result });
                 var e = Assert.Throws<InvalidOperationException>(() => csm.Rollback(pending.Id, "P.ap21", false));
                 Assert.Contains("is 'expired': its call was not executed", e.Message);
             }

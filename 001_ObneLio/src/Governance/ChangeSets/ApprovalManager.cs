@@ -142,7 +142,7 @@ namespace ObneLio.Governance.ChangeSets
                 if (e.Set.Status != ChangeSetStatus.PendingApproval) return "the request is no longer pending (" + e.Set.Status + ")";
                 // Expiry is checked at decision time too, so a click after the deadline expires
                 // the request instead of approving it.
-                if (_sets.Now > e.Set.Approval.Expires) { ExpireLocked(e); return "the request has expired"; }
+                if (_sets.Now > e.Set.Approval.Expires) { ExpireLocked(e); _sets.Save(e.Set); return "the request has expired"; }
                 if (d.Approved)
                 {
                     // Only approvals need physical input and credentials; a rejection is accepted
