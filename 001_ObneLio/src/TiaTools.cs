@@ -182,7 +182,13 @@ namespace ObneLio
             {
                 bool credentials = (policy.ApprovalCredentials ?? new List<string>()).Contains(kind, StringComparer.OrdinalIgnoreCase);
                 cs = _approvals.Request(ChangeSetManager.SessionKey(rec.Client, rec.Transport), rec.Client, rec.Transport, ProjectPath,
-                    name, kind, args, credentials, null, out existing);
+                    name, kind, args, credentials, set =>
+                    {
+                        // The preview: the current state of the call's targets, snapshotted into the pending set.
+                        foreach (SnapshotTarget t in ChangeTargets.For(name, args, kind).Targets) _changes.SnapshotBefore(set, t, 1);
+                        ReportBuilder.WriteHtml(set);
+                        return ReportBuilder.CompactText(set, 6000, 60);
+                    }, out existing);
             }
             catch (InvalidOperationException e)
             {

@@ -119,8 +119,9 @@ namespace ObneLio.Tests
         {
             public readonly List<string> Shown = new List<string>(), Dismissed = new List<string>();
             public Func<ApprovalDecision, string> Decide;
+            public ApprovalRequest Last;
             public bool IsAvailable(out string why) { why = null; return true; }
-            public void Show(ApprovalRequest r, Func<ApprovalDecision, string> decide) { Shown.Add(r.Id); Decide = decide; }
+            public void Show(ApprovalRequest r, Func<ApprovalDecision, string> decide) { Shown.Add(r.Id); Last = r; Decide = decide; }
             public void Dismiss(string id) { Dismissed.Add(id); }
         }
 
@@ -139,6 +140,8 @@ namespace ObneLio.Tests
                 ToolOutcome o = tools.CallGoverned("tia_profile", new JObject(), rec);
                 Assert.True(o.Refused && !o.IsError);
                 Assert.StartsWith("Approval requested: change set " + rec.Approval, o.Text);
+                Assert.StartsWith("change set " + rec.Approval + " [pending_approval]", prompt.Last.PreviewText);
+                Assert.True(File.Exists(prompt.Last.ReportPath));
                 Assert.StartsWith("The same call is already waiting", tools.CallGoverned("tia_profile", new JObject(), new AuditRecord { Kind = "read", Client = "c" }).Text);
                 Assert.Null(prompt.Decide(new ApprovalDecision { Approved = false, PhysicalInput = true }));
                 Assert.Equal("rejected", set().Status);
