@@ -131,7 +131,7 @@ namespace ObneLio
             {
                 string block = TrialGate.Decide(name, module, kind, () => DemoGate.Evaluate(OpenProjectFacts(), DemoKey.Trusted),
                     OnlineConfig.IsPlaceholder ? null : OnlineConfig.BuyUrl(license.MachineId));
-                if (block != null) return new ToolOutcome { Text = block };
+                if (block != null) return new ToolOutcome { Refused = true, Text = block };
             }
 
             var call = new PolicyCallContext { Tool = name, Kind = kind, Group = def.Group, Args = args, ProjectPath = ProjectPath };

@@ -183,12 +183,14 @@ namespace ObneLio.Tests
                 Assert.Equal("Free", (string)s["tier"]);
                 Assert.Equal(new[] { "core" }, s["modules"].Select(m => (string)m));
 
-                var trial = new LicenseState { Tier = LicenseTier.Trial, Source = "trial", MachineId = "m", ValidUntilUtc = DateTime.UtcNow.AddHours(5), Modules = { "core", "hmi" } };
+                var trial = new LicenseState { Tier = LicenseTier.Trial, Source = "trial", MachineId = "m", ValidUntilUtc = DateTime.UtcNow.AddHours(5), Modules = { "core", "hmi", "online" } };
                 tools.LicenseAt = now => trial;
                 try
                 {
                     Assert.False(tools.CallGoverned("tia_status", new JObject(), new AuditRecord()).IsError);
                     Assert.True(TrialWatermark.Active);
+                    ToolOutcome blocked = tools.CallGoverned("tia_plcsim_instances", new JObject(), new AuditRecord());
+                    Assert.True(blocked.Refused && blocked.Text.StartsWith(TrialGate.Headline), blocked.Text);
                     trial.ValidUntilUtc = DateTime.UtcNow.AddMinutes(-1);
                     Assert.StartsWith("Free (the demo trial ended on", (string)Call(tools, new JObject(), out _)["license"]);
                     Assert.False(TrialWatermark.Active);
