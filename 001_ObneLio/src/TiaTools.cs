@@ -131,7 +131,7 @@ namespace ObneLio
             {
                 string block = TrialGate.Decide(name, module, kind, () => DemoGate.Evaluate(OpenProjectFacts(), DemoKey.Trusted),
                     OnlineConfig.IsPlaceholder ? null : OnlineConfig.BuyUrl(license.MachineId));
-                if (block != null) return new ToolOutcome { Text = block };
+                if (block != null) return new ToolOutcome { Refused = true, Text = block };
             }
 
             var call = new PolicyCallContext { Tool = name, Kind = kind, Group = def.Group, Args = args, ProjectPath = ProjectPath };
@@ -182,7 +182,13 @@ namespace ObneLio
             {
                 bool credentials = (policy.ApprovalCredentials ?? new List<string>()).Contains(kind, StringComparer.OrdinalIgnoreCase);
                 cs = _approvals.Request(ChangeSetManager.SessionKey(rec.Client, rec.Transport), rec.Client, rec.Transport, ProjectPath,
-                    name, kind, args, credentials, null, out existing);
+                    name, kind, args, credentials, set =>
+                    {
+                        // The preview: the current state of the call's targets, snapshotted into the pending set.
+                        foreach (SnapshotTarget t in ChangeTargets.For(name, args, kind).Targets) _changes.SnapshotBefore(set, t, 1);
+                        ReportBuilder.WriteHtml(set);
+                        return ReportBuilder.CompactText(set, 6000, 60);
+                    }, out existing);
             }
             catch (InvalidOperationException e)
             {

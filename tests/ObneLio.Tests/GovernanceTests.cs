@@ -69,6 +69,8 @@ namespace ObneLio.Tests
                 Assert.True((bool)q["more"]);
                 Assert.Equal(new long[] { 3 }, Call(tools, "tia_audit", "{kind:'delete'}")["records"].Select(r => (long)r["seq"]));
                 Assert.Equal(0, (int)Call(tools, "tia_audit", "{from:'2999-01-01'}")["shown"]);
+                string ts = ((DateTime)q["records"][0]["ts"]).ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+                Assert.Contains(4L, Call(tools, "tia_audit", "{to:'" + ts + "'}")["records"].Select(r => (long)r["seq"]));
                 Assert.True((bool)Call(tools, "tia_audit", "{action:'verify'}")["ok"]);
 
                 string csv = Path.Combine(env.Root, "out", "audit.csv");
@@ -77,6 +79,8 @@ namespace ObneLio.Tests
                     File.ReadAllLines(csv)[0].TrimStart('\uFEFF'));
 
                 string month = Directory.GetFiles(Path.Combine(env.DataDir, "audit"), "audit-*.jsonl").Single();
+                ToolOutcome over = tools.CallGoverned("tia_audit", JObject.Parse("{action:'export',path:'" + month.Replace("\\", "/") + "'}"), new AuditRecord { Kind = "read" });
+                Assert.True(over.Refused && over.Text.StartsWith("Refused by ObneLio: argument 'path' points at"), over.Text);
                 var lines = File.ReadAllLines(month);
                 lines[1] = lines[1].Replace("tia_profile", "tia_prXfile");
                 File.WriteAllText(month, string.Join("\n", lines) + "\n");
@@ -115,8 +119,9 @@ namespace ObneLio.Tests
         {
             public readonly List<string> Shown = new List<string>(), Dismissed = new List<string>();
             public Func<ApprovalDecision, string> Decide;
+            public ApprovalRequest Last;
             public bool IsAvailable(out string why) { why = null; return true; }
-            public void Show(ApprovalRequest r, Func<ApprovalDecision, string> decide) { Shown.Add(r.Id); Decide = decide; }
+            public void Show(ApprovalRequest r, Func<ApprovalDecision, string> decide) { Shown.Add(r.Id); Last = r; Decide = decide; }
             public void Dismiss(string id) { Dismissed.Add(id); }
         }
 
@@ -135,6 +140,8 @@ namespace ObneLio.Tests
                 ToolOutcome o = tools.CallGoverned("tia_profile", new JObject(), rec);
                 Assert.True(o.Refused && !o.IsError);
                 Assert.StartsWith("Approval requested: change set " + rec.Approval, o.Text);
+                Assert.StartsWith("change set " + rec.Approval + " [pending_approval]", prompt.Last.PreviewText);
+                Assert.True(File.Exists(prompt.Last.ReportPath));
                 Assert.StartsWith("The same call is already waiting", tools.CallGoverned("tia_profile", new JObject(), new AuditRecord { Kind = "read", Client = "c" }).Text);
                 Assert.Null(prompt.Decide(new ApprovalDecision { Approved = false, PhysicalInput = true }));
                 Assert.Equal("rejected", set().Status);
@@ -238,7 +245,8 @@ namespace ObneLio.Tests
                 ChangeSet pending = am.Request("s", "c", "stdio", "P.ap21", "tia_delete", "delete", JObject.Parse("{\"kind\":\"block\",\"name\":\"Main\"}"), false, null, out existing);
                 clock += TimeSpan.FromMinutes(31);
                 Assert.Equal("the request has expired", prompt.Decide(new ApprovalDecision { Approved = true, PhysicalInput = true }));
-                Assert.Equal(new[] { "expired", "expired" }, new[] { pending.Status, pending.Calls[0].Result });
+                ChangeSet saved = new ChangeSetManager(Path.Combine(env.Root, "cs"), null).Get(pending.Id);
+                Assert.Equal(new[] { "expired", "expired" }, new[] { saved.Status, saved.Calls[0].Result });
                 var e = Assert.Throws<InvalidOperationException>(() => csm.Rollback(pending.Id, "P.ap21", false));
                 Assert.Contains("is 'expired': its call was not executed", e.Message);
             }
