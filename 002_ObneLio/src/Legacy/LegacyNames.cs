@@ -268,6 +268,19 @@ namespace ObneLio.Legacy
                 }
             }
 
+            void MarkPending(string why)
+            {
+                try
+                {
+                    // The marker is best-effort; if it cannot be written, the next start treats
+                    // leftover files in the new folder as real data.
+                    Directory.CreateDirectory(newDir);
+                    File.WriteAllText(Path.Combine(newDir, PendingMarker),
+                        why + " Data written here meanwhile is kept in a ObneLio.pre-migration-* folder.\r\n");
+                }
+                catch { }
+            }
+
             // Detach the content first so a folder that is still in use is
             // noticed instead of being copied half-written.
             string staging = Unique(oldDir + ".migrating-" + Guid.NewGuid().ToString("N").Substring(0, 8));
@@ -276,16 +289,8 @@ namespace ObneLio.Legacy
             try { Directory.Move(oldDir, staging); }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
             {
-                try
-                {
-                    // The marker is best-effort; if it cannot be written, the next start treats
-                    // leftover files in the new folder as real data.
-                    Directory.CreateDirectory(newDir);
-                    File.WriteAllText(Path.Combine(newDir, PendingMarker),
-                        "The data of the previous version is still in " + oldDir + " and could not be moved (" + e.Message + ").\r\n"
-                        + "Stop all servers of the previous version; the next start migrates it. Data written here meanwhile is kept in a ObneLio.pre-migration-* folder.\r\n");
-                }
-                catch { }
+                MarkPending("The data of the previous version is still in " + oldDir + " and could not be moved (" + e.Message + ").\r\n"
+                    + "Stop all servers of the previous version; the next start migrates it.");
                 report.Postponed = true;
                 report.Messages.Add("Migration of " + oldDir + " postponed: the folder is in use ("
                     + e.Message + "; is a server of the previous version still running?). Stop it; the next start migrates the data."
@@ -360,14 +365,7 @@ namespace ObneLio.Legacy
                 }
                 // Marked like a postponed migration, so the next start sets aside what is written
                 // here meanwhile and retries.
-                try
-                {
-                    Directory.CreateDirectory(newDir);
-                    File.WriteAllText(Path.Combine(newDir, PendingMarker),
-                        "The migration of " + oldDir + " failed (" + e.Message + ").\r\n"
-                        + "The next start retries it. Data written here meanwhile is kept in a ObneLio.pre-migration-* folder.\r\n");
-                }
-                catch { }
+                MarkPending("The migration of " + oldDir + " failed (" + e.Message + ").\r\nThe next start retries it.");
                 report.Messages.Add("Migration of " + oldDir + " failed: " + e.Message + ". "
                     + (restored ? "The old folder is unchanged" : "The old data is in " + staging + "; rename it back to " + oldDir)
                     + ". Start ObneLio again to retry.");
