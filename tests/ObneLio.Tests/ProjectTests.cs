@@ -115,12 +115,18 @@ namespace ObneLio.Tests
                 Assert.Equal(id, (string)JObject.Parse(Ok(tools, "tia_changes", new { action = "list" }))["sets"][0]["id"]);
                 string show = Ok(tools, "tia_changes", new { action = "show", id });
                 Assert.Contains("-VERSION : 0.1\n+VERSION : 0.2\n", show);
-                var rollback = JObject.Parse(Ok(tools, "tia_changes", new { action = "rollback", id }));
-                Assert.True((bool)rollback["ok"]);
-                Assert.Equal(new[] { "block Limit deleted", "block Motor re-imported" }, rollback["objects"].Select(o => o["object"] + " " + o["action"]));
-                Assert.Equal(before, Ok(tools, "tia_export_block", new { block = "Motor" }));
-                Assert.DoesNotContain("Limit", BlockNames(tools));
+                RollsBackMotorAndLimit(tools, id, before);
             }
+        }
+
+        /// <summary>Rolls the set back: Limit is deleted and Motor is as it was before.</summary>
+        static void RollsBackMotorAndLimit(TiaTools tools, string id, string before)
+        {
+            var rollback = JObject.Parse(Ok(tools, "tia_changes", new { action = "rollback", id }));
+            Assert.True((bool)rollback["ok"]);
+            Assert.Equal(new[] { "block Limit deleted", "block Motor re-imported" }, rollback["objects"].Select(o => o["object"] + " " + o["action"]));
+            Assert.Equal(before, Ok(tools, "tia_export_block", new { block = "Motor" }));
+            Assert.DoesNotContain("Limit", BlockNames(tools));
         }
 
         [Fact]
@@ -132,11 +138,7 @@ namespace ObneLio.Tests
                 string before = Ok(tools, "tia_export_block", new { block = "Motor" });
                 Ok(tools, "tia_import_source", new { source = MotorV2 });
                 string id = (string)JObject.Parse(Ok(tools, "tia_import_source", new { source = MotorV2.Replace("0.2", "0.3"), plc = "PLC_1" }))["changeSet"]["id"];
-                var rollback = JObject.Parse(Ok(tools, "tia_changes", new { action = "rollback", id }));
-                Assert.True((bool)rollback["ok"]);
-                Assert.Equal(new[] { "block Limit deleted", "block Motor re-imported" }, rollback["objects"].Select(o => o["object"] + " " + o["action"]));
-                Assert.Equal(before, Ok(tools, "tia_export_block", new { block = "Motor" }));
-                Assert.DoesNotContain("Limit", BlockNames(tools));
+                RollsBackMotorAndLimit(tools, id, before);
             }
         }
 
