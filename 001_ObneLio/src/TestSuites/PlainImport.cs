@@ -107,7 +107,7 @@ namespace ObneLio.TestSuites
                 if (o.ExtractFixtures && conv.Count >= o.MinFixtureTests)
                 {
                     string fid = SafeId(file) + "_setup";
-                    JObject fix = ExtractFixture(conv, o.MinFixtureTests, out common, out len, uses, (string)(root as JObject)?["notes"]);
+                    JObject fix = ExtractFixture(conv, o.MinFixtureTests, out common, out len, uses, (root as JObject)?["notes"] is JValue nv ? (string)nv : (root as JObject)?["notes"]?.ToString(Formatting.None));
                     if (fix != null)
                     {
                         fixtures[fid] = fix;
