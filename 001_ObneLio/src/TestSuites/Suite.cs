@@ -742,7 +742,9 @@ namespace ObneLio.TestSuites
                     ScalingRule rule = RuleFor(p.Name);
                     if (rule == null) { Error(where + "." + kind + "." + p.Name, "no scaling rule matches this tag (add it to scaling)"); continue; }
                     JToken engV = p.Value as JObject != null && (p.Value as JObject)["value"] != null ? (p.Value as JObject)["value"] : p.Value;
-                    double engTol = (p.Value as JObject)?["tolerance"] != null ? (double)(p.Value as JObject)["tolerance"] : (tol ?? 0);
+                    JToken tagTol = (p.Value as JObject)?["tolerance"];
+                    if (tagTol != null && tagTol.Type != JTokenType.Integer && tagTol.Type != JTokenType.Float) { Error(where + "." + kind + "." + p.Name + ".tolerance", "must be a number"); continue; }
+                    double engTol = tagTol != null ? (double)tagTol : (tol ?? 0);
                     if (engV.Type != JTokenType.Integer && engV.Type != JTokenType.Float) { Error(where + "." + kind + "." + p.Name, "engineering value must be a number"); continue; }
                     double engValue = (double)engV;
                     double mid = rule.ToRaw(engValue);
