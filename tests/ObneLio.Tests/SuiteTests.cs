@@ -123,6 +123,8 @@ namespace ObneLio.Tests
                 Assert.Equal(SuiteRunner.Outcome.Paused, runner.Run(DateTime.UtcNow.AddSeconds(-1)));
                 Assert.Equal("in_progress", run.Status);
                 Assert.Equal(0, run.Cursor.TestIndex);
+                run.Identity = new Dictionary<string, JToken> { ["Build"] = "2026-05-01T08:00:00+02:00" };
+                Assert.Equal("2026-05-01T08:00:00+02:00", (string)RunRecord.FromJson(run.ToJson()).Identity["Build"]);
                 Assert.Equal(SuiteRunner.Outcome.Completed, runner.Run(DateTime.UtcNow.AddMinutes(1)));
                 Assert.Equal(new[] { "PASS", "PASS" }, run.Tests.Select(t => t.Status));
 

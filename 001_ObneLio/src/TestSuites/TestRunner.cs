@@ -210,14 +210,15 @@ namespace ObneLio.TestSuites
         public string ToJson() => Newtonsoft.Json.JsonConvert.SerializeObject(this, Json);
         public static RunRecord FromJson(string json)
         {
-            // Reading uses its own settings without DateParseHandling.None, so date-like strings
-            // inside JToken values may be parsed as dates on load while saving leaves them as
+            // Reading uses its own settings with DateParseHandling.None, so date-like strings
+            // inside JToken values stay strings on load, just as saving leaves them as
             // strings.
             var s = new Newtonsoft.Json.JsonSerializerSettings
             {
                 ContractResolver = Json.ContractResolver,
                 NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore,
                 DateTimeZoneHandling = Newtonsoft.Json.DateTimeZoneHandling.Utc,
+                DateParseHandling = Newtonsoft.Json.DateParseHandling.None,
                 Culture = CultureInfo.InvariantCulture,
             };
             return Newtonsoft.Json.JsonConvert.DeserializeObject<RunRecord>(json, s);
