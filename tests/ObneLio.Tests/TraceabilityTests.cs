@@ -241,6 +241,10 @@ namespace ObneLio.Tests
                 Assert.Equal("tank.md, 3.1 Pumps", (string)s["skeleton"]["source"]);
                 Assert.Equal("Level_High:stimulus", string.Join(",", s["candidate_tags"].Select(c => (string)c["name"] + ":" + (string)c["role"])));
                 Assert.True(((JObject)s["skeleton"]["steps"][0]["set"]).ContainsKey("Level_High"));
+
+                env.Write("export/Program blocks/DB_Tank.db", "DATA_BLOCK \"DB_Tank\"\nVAR\n   Pump : Array[0..1] of Struct\n      Run : Bool;\n   END_STRUCT;\n   Level : Real;\nEND_VAR\nBEGIN\nEND_DATA_BLOCK\n");
+                var fromExport = Call(tools, new { action = "suggest", register, id = "TANK-3.1-R01", tags = Path.Combine(env.Root, "export") });
+                Assert.Equal("DB_Tank.Level,DB_Tank.Pump[0].Run", string.Join(",", fromExport["candidate_tags"].Select(c => (string)c["name"])));
             }
         }
     }

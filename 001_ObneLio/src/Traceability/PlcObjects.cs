@@ -669,7 +669,7 @@ namespace ObneLio.Traceability
                     }
                     // Each nested Struct line raises the depth and its END_STRUCT lowers it again,
                     // so the section is not ended early.
-                    if (Regex.IsMatch(t, @":\s*Struct\s*(//.*)?$", RegexOptions.IgnoreCase))
+                    if (Regex.IsMatch(t, @"(:|\bof)\s*Struct\s*(//.*)?$", RegexOptions.IgnoreCase))
                     {
                         depth++;
                     }
