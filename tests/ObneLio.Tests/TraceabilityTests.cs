@@ -183,8 +183,10 @@ namespace ObneLio.Tests
                 string register = Register(env, tools);
                 Assert.Equal("{\"1\":\"Tank\",\"3.1\":\"Pumps\"}", Call(tools, new { action = "summary", register })["outline"].ToString(Newtonsoft.Json.Formatting.None));
                 string suite = env.Write("s.json", "{\"format\":\"obnelio-test-suite\",\"version\":1,\"suite\":{\"name\":\"tank\",\"requirements_file\":\"tank.requirements.json\"}," +
-                    "\"tests\":[{\"id\":\"T1\",\"requirements\":[\"TANK-1\",\"9\"],\"steps\":[{\"wait_ms\":1}]}]}");
-                var gaps = JObject.Parse(File.ReadAllText((string)Call(tools, new { action = "matrix", suite, formats = new[] { "md" } })["files"][0]))["traceability"]["gaps"];
+                    "\"tests\":[{\"id\":\"T1\",\"requirements\":[\"TANK-1\",\"9\",\"TANK-3.1\",\"TANK-3.1-R01\"],\"steps\":[{\"wait_ms\":1}]}]}");
+                var matrix = JObject.Parse(File.ReadAllText((string)Call(tools, new { action = "matrix", suite, formats = new[] { "md" } })["files"][0]))["traceability"];
+                Assert.Equal(new[] { "direct", "section" }, Col(matrix["requirements"], "coverage"));
+                var gaps = matrix["gaps"];
                 var row = gaps["refs_to_sections_without_requirements"].Single();
                 Assert.Equal(new[] { "T1", "TANK-1", "Tank" }, new[] { (string)row["test"], (string)row["ref"], (string)row["status"] });
                 Assert.Equal("9", (string)gaps["unknown_refs"].Single()["ref"]);

@@ -255,10 +255,11 @@ namespace ObneLio.Traceability
                     foreach (var hit in resolved.Where(h => h.Active))
                     {
                         var list = reqTests[hit.Id];
-                        // Links are deduplicated by TestInfo identity, so the first way a test
-                        // reached a requirement stays. The pattern pass below can later upgrade a
-                        // section link to direct.
-                        if (!list.Any(l => ReferenceEquals(l.Key, ti))) list.Add(new KeyValuePair<TestInfo, string>(ti, how));
+                        // Links are deduplicated by TestInfo identity. A later direct reference
+                        // upgrades an earlier section link in place, as the pattern pass below does.
+                        int existing = list.FindIndex(l => ReferenceEquals(l.Key, ti));
+                        if (existing < 0) list.Add(new KeyValuePair<TestInfo, string>(ti, how));
+                        else if (how == DirectCoverage && list[existing].Value != DirectCoverage) list[existing] = new KeyValuePair<TestInfo, string>(ti, DirectCoverage);
                         if (!ti.Requirements.Contains(hit.Id, StringComparer.OrdinalIgnoreCase)) ti.Requirements.Add(hit.Id);
                     }
                     // Reached when no active requirement was hit. Removed or rejected requirements
