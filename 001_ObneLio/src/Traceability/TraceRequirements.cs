@@ -107,7 +107,7 @@ namespace ObneLio.Traceability
             if (filter == null || filter.Count == 0) return true;
             // A filter "3" or "3." matches "3" and "3.x" but not "30", because the prefix test
             // requires the dot.
-            return filter.Any(f => section == f || (section ?? "").StartsWith(f.TrimEnd('.') + ".", StringComparison.Ordinal));
+            return filter.Any(f => section == f || section == f.TrimEnd('.') || (section ?? "").StartsWith(f.TrimEnd('.') + ".", StringComparison.Ordinal));
         }
 
         public static List<Requirement> Extract(SpecDocument doc, ExtractOptions o)
