@@ -124,11 +124,14 @@ namespace ObneLio.Governance
             if (r == null) throw new ArgumentNullException("r");
             // A default timestamp means "now". Any other kind is converted to UTC, so the file
             // name and the serialised "Z" time agree.
-            if (r.Ts == default(DateTime)) r.Ts = DateTime.UtcNow;
-            r.Ts = r.Ts.ToUniversalTime();
+            bool stampNow = r.Ts == default(DateTime);
+            if (!stampNow) r.Ts = r.Ts.ToUniversalTime();
             Directory.CreateDirectory(Dir);
             WithLock(delegate
             {
+                // "Now" is taken under the lock, so records land in the files in the order of
+                // their timestamps.
+                if (stampNow) r.Ts = DateTime.UtcNow;
                 // Seq and prev must be read inside the lock. Another process may have appended
                 // since this one last looked.
                 var tail = ReadTail();
