@@ -141,7 +141,7 @@ namespace ObneLio.Governance.Diff
             // Nested members are flattened to dotted paths, for example "Cfg.Limit.Max", under the
             // top-level section.
             var path = parent == null ? name : parent + "." + name;
-            var comment = Desc(m, "Comment").SelectMany(c => Desc(c, "MultiLanguageText")).Select(t => t.Value).FirstOrDefault();
+            var comment = m.Elements().Where(e => Local(e) == "Comment").SelectMany(c => Desc(c, "MultiLanguageText")).Select(t => t.Value).FirstOrDefault();
             var start = m.Elements().FirstOrDefault(e => Local(e) == "StartValue")?.Value;
             var attrs = string.Join(" ", m.Elements().Where(e => Local(e) == "AttributeList").SelectMany(a => a.Elements()).Select(a => (string)a.Attribute("Name") + "=" + a.Value));
             list.Add(new SclMember { Section = section, Path = path, Type = (string)m.Attribute("Datatype"), StartValue = start, Comment = comment, Attributes = attrs });
