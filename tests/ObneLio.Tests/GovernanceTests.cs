@@ -199,6 +199,8 @@ namespace ObneLio.Tests
             Assert.True(d.NeedsApproval && d.Rule == "require_approval");
             doc = new PolicyDoc { ProtectedObjects = { "block:F_*" }, DenyRealPlcDownload = true };
             Assert.Equal("protected_objects", eval("tia_move_block", "write", "{\"block\":\"F_Safe\"}").Rule);
+            var blocks = new JArray(Enumerable.Range(0, 500).Select(i => "B" + i)) { "F_Safe" };
+            Assert.Equal("protected_objects", eval("tia_delete_blocks", "delete", new JObject { ["blocks"] = blocks }.ToString()).Rule);
             Assert.Equal("deny_real_plc_download", eval("tia_download", "download", "{\"pc_interface\":\"Intel Ethernet\"}").Rule);
             Assert.Equal("protected_path", eval("tia_export_block", "read", "{\"path\":\"/x/obnelio-policy.json\"}").Rule);
         }

@@ -129,8 +129,8 @@ namespace ObneLio.Governance
             }
             if (t is JArray arr)
             {
-                // At most 500 items are read from each array.
-                foreach (JToken e in arr.Take(500))
+                // Every item is read from each array.
+                foreach (JToken e in arr)
                 {
                     if (e.Type == JTokenType.String) yield return (string)e;
                     else if (e is JObject eo && eo["name"] is JToken en && en.Type == JTokenType.String)
