@@ -75,8 +75,7 @@ namespace ObneLio
             // and then the message asks for a generic rename.
             var m = Regex.Match(pattern ?? "", @"^\^([A-Za-z0-9_]+)$");
             if (!m.Success) return null;
-            var p = m.Groups[1].Value;
-            return p;
+            return m.Groups[1].Value;
         }
 
         private static string BadChars(string name)
