@@ -343,8 +343,7 @@ namespace ObneLio
             {
                 var outcome = Outcome(task);
                 Finish(rec, outcome, startedUtc);
-                string notice = UpdateNotifier.TakeSessionNotice();
-                return ToolResult(id, outcome, notice);
+                return ToolResult(id, outcome, UpdateNotifier.TakeSessionNotice());
             }
 
             _stuckName = name;
@@ -404,9 +403,8 @@ namespace ObneLio
         {
             if (t.Status == TaskStatus.RanToCompletion)
             {
-                var o = t.Result;
                 // A null result from the tool is reported as an error with empty text.
-                return o ?? new ToolOutcome { Text = "", IsError = true };
+                return t.Result ?? new ToolOutcome { Text = "", IsError = true };
             }
             var ex = t.Exception?.GetBaseException();
             // Faulted tasks report the innermost exception message; canceled ones, which carry no
