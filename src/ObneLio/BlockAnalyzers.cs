@@ -287,8 +287,7 @@ namespace ObneLio
 
         public static void Analyze(XDocument doc, CcBlock b)
         {
-            var root = doc.Root;
-            var block = root?.Elements().FirstOrDefault(e => e.Name.LocalName.StartsWith("SW.Blocks.", StringComparison.Ordinal));
+            var block = doc.Root?.Elements().FirstOrDefault(e => e.Name.LocalName.StartsWith("SW.Blocks.", StringComparison.Ordinal));
             if (block == null) { b.Note = "SimaticML without block element"; return; }
             // member table (informative members are skipped)
             b.Members = new List<CcMember>();
