@@ -21,9 +21,9 @@ namespace ObneLio
         public const int OldestSupported = 17;
         public const int NewestSupported = 21;
 
-        public static string Name { get { return "V" + 21; } }             // "V21"
+        public static string Name { get { return "V" + Major; } }             // "V21"
         public static string ProductName { get { return "TIA Portal " + Name; } }  // "TIA Portal V21"
-        public static string ServerName { get { return "tia-v" + 21; } }        // MCP server name: "tia-v21"
+        public static string ServerName { get { return "tia-v" + Major; } }        // MCP server name: "tia-v21"
         /// <summary>Exe file name of the server for a given TIA major (the
         /// V21 build is the bare "ObneLio.exe", all others carry a
         /// ".V" + major tag).</summary>
@@ -32,16 +32,16 @@ namespace ObneLio
             // E.g. 21 gives "ObneLio.exe", 18 gives "ObneLio.V18.exe".
             return major == 21 ? "ObneLio.exe" : "ObneLio.V" + major + ".exe";
         }
-        public static string ProjectExtension { get { return ".ap" + 21; } }   // ".ap21"
+        public static string ProjectExtension { get { return ".ap" + Major; } }   // ".ap21"
 
         /// <summary>Engineering version string of this build, e.g. "V21".</summary>
-        public static string EngineeringVersion { get { return "V" + 21; } }
+        public static string EngineeringVersion { get { return "V" + Major; } }
 
         /// <summary>HKLM Openness registry key of this TIA Portal version.</summary>
-        public static string OpennessRegistryKey { get { return @"SOFTWARE\Siemens\Automation\Openness\" + 21 + ".0"; } }
+        public static string OpennessRegistryKey { get { return @"SOFTWARE\Siemens\Automation\Openness\" + Major + ".0"; } }
 
         /// <summary>Default TIA Portal install folder of this version.</summary>
-        public static string DefaultPortalDir { get { return @"C:\Program Files\Siemens\Automation\Portal V" + 21; } }
+        public static string DefaultPortalDir { get { return @"C:\Program Files\Siemens\Automation\Portal V" + Major; } }
 
         public static string Localize(string text) { return text; }
 
@@ -69,11 +69,11 @@ namespace ObneLio
         {
             var v = ProjectVersionFromPath(path);
             // Unknown extensions and versions up to 21 pass; only newer projects are rejected.
-            if (v == null || v <= 21) return null;
+            if (v == null || v <= Major) return null;
             return "The project " + System.IO.Path.GetFileName(path) + " is a TIA Portal V" + v +
                 " project; this ObneLio is built for " + ProductName + " and cannot open newer projects" +
                 " (TIA Portal never opens projects of a newer version). " +
-                (v > 21 ? "No ObneLio build for V" + v + " exists yet." :
+                (v > NewestSupported ? "No ObneLio build for V" + v + " exists yet." :
                       "Use the ObneLio server for V" + v + " (" + ExeNameFor(v.Value) + ", MCP server \"tia-v" + v + "\").");
         }
 
