@@ -185,12 +185,11 @@ namespace ObneLio.Governance.ChangeSets
             });
             Action<Task<ToolOutcome>> fin = t =>
             {
-                var e2 = e;
                 // A faulted or cancelled task becomes an error outcome with the base exception
                 // message, or "failed" when there is none.
                 var o = t.Status == TaskStatus.RanToCompletion ? t.Result
                     : new ToolOutcome { IsError = true, Text = t.Exception?.GetBaseException().Message ?? "failed" };
-                Finish(e2, o);
+                Finish(e, o);
             };
             // With the default synchronous Post the task is already complete, so Finish runs
             // inline on the deciding thread.
