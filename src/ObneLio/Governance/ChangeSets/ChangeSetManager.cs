@@ -77,20 +77,20 @@ namespace ObneLio.Governance.ChangeSets
             }
             // Call indexes are 1-based positions in cs.Calls. Objects and notes refer to calls by
             // this number.
-            var rec2 = new ChangeCall
+            var call = new ChangeCall
             {
                 Index = cs.Calls.Count + 1, Ts = Now, Tool = tool, Kind = kind,
                 Args = SafeSummary(args), Record = rec, Approval = rec?.Approval
             };
-            cs.Calls.Add(rec2);
-            var t = new CallTracking { Set = cs, Call = rec2 };
+            cs.Calls.Add(call);
+            var t = new CallTracking { Set = cs, Call = call };
             // AddNote drops duplicate notes, so a plan note repeated by later calls is stored only
             // once.
             if (!string.IsNullOrEmpty(plan.Note)) AddNote(cs, plan.Note);
             var targets = plan.Targets;
             if (targets.Count > MaxTargetsPerCall)
             {
-                AddNote(cs, $"Call {rec2.Index} ({tool}) targets {targets.Count} objects; only the first {MaxTargetsPerCall} were " +
+                AddNote(cs, $"Call {call.Index} ({tool}) targets {targets.Count} objects; only the first {MaxTargetsPerCall} were " +
                             $"snapshotted. The others cannot be rolled back by ObneLio - use tia_changes protect (project archive).");
                 // Targets beyond the cap are never read, so they get no before-snapshot and no
                 // ChangeObject.
@@ -100,7 +100,7 @@ namespace ObneLio.Governance.ChangeSets
             {
                 // Returns null when the before-state cannot be read. That target is then left out
                 // of both lists so Objects[i] and Targets[i] stay paired for End.
-                var obj = SnapshotBefore(cs, target, rec2.Index);
+                var obj = SnapshotBefore(cs, target, call.Index);
                 if (obj == null) continue;
                 t.Objects.Add(obj);
                 t.Targets.Add(target);
