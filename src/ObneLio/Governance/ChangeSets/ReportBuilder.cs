@@ -171,7 +171,7 @@ pre span{display:block;padding:0 8px;white-space:pre}.a{background:var(--add);co
                   .Append(a.DecidedBy != null ? " by " + H(a.DecidedBy) : "")
                   .Append(a.Result != null ? "; execution: " + H(a.Result) + (a.Message != null ? " &mdash; " + H(a.Message) : "") : "")
                   .Append("<pre><span>")
-                  .Append(H(((JToken)a.Args ?? new JObject()).ToString(Formatting.Indented)).Replace("\n", "</span><span>"))
+                  .Append(H((a.Args ?? new JObject()).ToString(Formatting.Indented)).Replace("\n", "</span><span>"))
                   .Append("</span></pre></div>");
             }
             sb.Append("<h2>Calls</h2><table><tr><th>#</th><th>Time</th><th>Tool</th><th>Kind</th><th>Result</th><th>Audit</th></tr>");
