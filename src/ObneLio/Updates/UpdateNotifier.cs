@@ -93,7 +93,7 @@ namespace ObneLio.Updates
                     current = AppInfo.ShortVersion,
                     latest = i?.Latest,
                     updateAvailable = i != null && i.Available,
-                    security = (bool?)((i?.Security == true) || (i?.BelowMinimum == true) ? true : (bool?)null),
+                    security = (i?.Security == true) || (i?.BelowMinimum == true) ? true : (bool?)null,
                     notice = i?.Notice(),
                     lastChecked = i?.CheckedUtc?.ToString("yyyy-MM-dd HH:mm") + (i?.CheckedUtc != null ? " UTC" : null),
                     check = reason == null ? "on (once per day)" : reason,
