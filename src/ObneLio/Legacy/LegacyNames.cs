@@ -299,13 +299,12 @@ namespace ObneLio.Legacy
                 return;
             }
 
-            string cleanedTarget = null;
+            string copyTarget = null;
             try
             {
                 if (Directory.Exists(newDir))
                 {
                     // Whatever the new folder holds now is set aside, never overwritten.
-                    bool pending = pendingMarker;
                     // The timestamp has one-second resolution; Unique appends -2, -3, ... on a
                     // clash.
                     string aside = Unique(newDir + ".pre-migration-" + now.ToString("yyyyMMdd-HHmmss"));
@@ -313,20 +312,20 @@ namespace ObneLio.Legacy
                     // retry.
                     Directory.Move(newDir, aside);
                     report.Messages.Add("Set aside " + newDir + " ("
-                        + (pending ? "data written while the migration was pending"
+                        + (pendingMarker ? "data written while the migration was pending"
                             : "only logs/work/trial data") + ") as "
                         + aside + ".");
                 }
                 // The copy goes to a side folder and takes the final name only after verification,
                 // so the new folder never holds a partial copy.
-                cleanedTarget = Unique(newDir + ".migrating-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-                int copied = CopyTree(staging, cleanedTarget);
-                string problem = VerifyTree(staging, cleanedTarget);
+                copyTarget = Unique(newDir + ".migrating-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+                int copied = CopyTree(staging, copyTarget);
+                string problem = VerifyTree(staging, copyTarget);
                 if (problem != null) throw new IOException("verification failed: " + problem);
-                Directory.Move(cleanedTarget, newDir);
+                Directory.Move(copyTarget, newDir);
                 // Clearing these marks the step as done, so the catch block neither deletes the
                 // finished copy nor restores the moved old folder.
-                cleanedTarget = null;
+                copyTarget = null;
                 // The kept name carries only the date; a second migration on the same day gets a
                 // -2 suffix.
                 string kept = Unique(oldDir + ".migrated-" + now.ToString("yyyyMMdd"));
@@ -342,9 +341,9 @@ namespace ObneLio.Legacy
                 report.Failed = true;
                 // Only an unfinished copy is deleted; a folder already set aside is left where it
                 // is.
-                if (cleanedTarget != null)
+                if (copyTarget != null)
                 {
-                    try { Directory.Delete(cleanedTarget, true); } catch { }
+                    try { Directory.Delete(copyTarget, true); } catch { }
                 }
                 // When staging is null, the old data already sits in its kept folder and counts as
                 // unchanged.
