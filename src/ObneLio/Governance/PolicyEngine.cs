@@ -53,9 +53,9 @@ namespace ObneLio.Governance
             }
 
             // The off-switch and the read-only discovery tools are never blocked by rules.
-            bool isOffSwitch = AlwaysAllowed.Contains(tool, StringComparer.OrdinalIgnoreCase);
+            bool isAlwaysAllowed = AlwaysAllowed.Contains(tool, StringComparer.OrdinalIgnoreCase);
             // A non-read call to one of these tools still goes through every rule below.
-            if (isOffSwitch && c.Kind == ToolKind.Read)
+            if (isAlwaysAllowed && c.Kind == ToolKind.Read)
                 return PolicyDecision.Allow;
 
             // 2. denied_tools - an explicit deny beats everything else.
