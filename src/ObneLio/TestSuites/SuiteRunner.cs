@@ -360,7 +360,7 @@ namespace ObneLio.TestSuites
 
                         case "wait_ms":
                         {
-                            double ms = (double)el["wait_ms"].Value<double>();
+                            double ms = el["wait_ms"].Value<double>();
                             while (_target.VirtualMs - cur.StepStartVirtualMs < ms) Advance(test, ctx);
                             sr.Ok = true;
                             break;
@@ -400,7 +400,7 @@ namespace ObneLio.TestSuites
                                     // the step's tolerance.
                                     JToken exp = p.Value is JObject eo && eo["value"] != null ? eo["value"] : p.Value;
                                     double itol = p.Value is JObject eo2 && eo2["tolerance"] != null
-                                        ? (double)eo2["tolerance"].Value<double>() : tol;
+                                        ? eo2["tolerance"].Value<double>() : tol;
                                     var v = _target.Read(p.Name);
                                     bool ok = ValueMatches(v, exp, itol, out var why);
                                     all &= ok;
