@@ -94,8 +94,8 @@ namespace ObneLio.TestSuites
                     // SafeId turns an id made only of disallowed characters into "test", so such
                     // ids then go through the collision suffixing below.
                     string id = SafeId((string)t["id"] ?? (string)t["name"] ?? file + "_" + nr);
-                    string unique = id; int k = 2;
-                    while (!taken.Add(id)) id = unique + "_" + k++;
+                    string baseId = id; int k = 2;
+                    while (!taken.Add(id)) id = baseId + "_" + k++;
                     conv.Add(new PlainTest { Raw = t, Id = id, Steps = steps, File = file });
                     rep.StepsBefore += steps.Count;
                 }
@@ -134,10 +134,10 @@ namespace ObneLio.TestSuites
                     bool xf = ef != null && ef.Type == JTokenType.Boolean ? (bool)ef : (nm ?? "").IndexOf("EXPECTED_FAIL", StringComparison.OrdinalIgnoreCase) >= 0;
                     if (o.IgnoreExpectFail) xf = false;
                     if (xf) st["expect_fail"] = (string)t.Raw["expect_fail_reason"] ?? "known deviation (marked expect_fail in " + Path.GetFileName(path) + ")";
-                    string ename = Lookup(o.ExpectFail, t.Id);
+                    string xfReason = Lookup(o.ExpectFail, t.Id);
                     // An entry in the option map replaces the reason taken from the file, and it
                     // applies even when IgnoreExpectFail is set.
-                    if (ename != null) st["expect_fail"] = ename;
+                    if (xfReason != null) st["expect_fail"] = xfReason;
                     string na = Lookup(o.NotApplicable, t.Id);
                     if (na != null) st["not_applicable"] = na;
                     string src = string.Join(" | ", new[] { "phase", "manual_ref", "source" }.Where(kk => t.Raw[kk] != null).Select(kk => kk + ": " + (string)t.Raw[kk]));
@@ -161,12 +161,12 @@ namespace ObneLio.TestSuites
 
             // validate: parse + expand the result and compare with the original steps, expanded the same way
             Suite converted = Suite.Parse((JObject)suite.DeepClone(), Environment.CurrentDirectory, null);
-            List<ExpandedTest> converted2 = converted.Expand();
+            List<ExpandedTest> convertedTests = converted.Expand();
             Suite original = Suite.Parse((JObject)suite.DeepClone(), Environment.CurrentDirectory, null);
             foreach (JObject t in original.Tests) t["steps"] = new JArray(byId[(string)t["id"]]);
             var expanded = original.Expand().ToDictionary(t => t.Id, t => t.Steps.Select(s => s.Step).ToList());
             foreach (SuiteProblem p in converted.Problems.Where(p => p.Severity == "error")) rep.NotEquivalent.Add("suite problem: " + p);
-            foreach (ExpandedTest ev in converted2)
+            foreach (ExpandedTest ev in convertedTests)
             {
                 List<JObject> orig;
                 // Expanded tests whose id has no original, such as matrix variants with derived

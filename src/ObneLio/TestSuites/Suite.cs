@@ -411,10 +411,10 @@ namespace ObneLio.TestSuites
                     }
                     else if (t["trace"] != null) Error(vloc + ".trace", "must be an array of tag names / model:signals");
 
-                    var counters = new List<string>();
+                    var fixtureStack = new List<string>();
                     // A fresh stack for each variant, so fixture recursion detection never carries
                     // over between tests.
-                    for (int si = 0; si < steps.Count; si++) ExpandStep(steps[si], scope, vloc + ".steps[" + si + "]", "test", et.Steps, counters);
+                    for (int si = 0; si < steps.Count; si++) ExpandStep(steps[si], scope, vloc + ".steps[" + si + "]", "test", et.Steps, fixtureStack);
                     CheckSteps(et, vloc);
                     result.Add(et);
                 }

@@ -123,13 +123,13 @@ namespace ObneLio.TestSuites
                     // The id passes through SafeName before it becomes a file name, so odd
                     // characters do not break the path.
                     string rel = "charts/" + TrajectoryChart.SafeName((string)t["id"]) + ".svg"; // the figure IS the vector drawing
-                    string png = Path.Combine(dir, rel.Replace('/', Path.DirectorySeparatorChar));
-                    Directory.CreateDirectory(Path.GetDirectoryName(png));
+                    string svgPath = Path.Combine(dir, rel.Replace('/', Path.DirectorySeparatorChar));
+                    Directory.CreateDirectory(Path.GetDirectoryName(svgPath));
                     // A BOM ahead of the XML declaration can keep some viewers from reading the
                     // SVG.
                     var utf8 = new System.Text.UTF8Encoding(false); // no BOM in the XML
-                    File.WriteAllText(png, svg, utf8);
-                    files?.Add(png);
+                    File.WriteAllText(svgPath, svg, utf8);
+                    files?.Add(svgPath);
                     charts[(string)t["id"]] = svg;
                 }
                 catch (Exception ex) { Log.Write("test suite report: chart of " + (string)t["id"] + " failed: " + ex.Message); }

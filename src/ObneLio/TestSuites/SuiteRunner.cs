@@ -419,12 +419,12 @@ namespace ObneLio.TestSuites
                                 sr.Ok = all;
                                 if (all) break;
                                 long waited = _target.Cycles - cur.StepStartCycles;
-                                double wmsd = _target.VirtualMs - cur.StepStartVirtualMs;
+                                double waitedMs = _target.VirtualMs - cur.StepStartVirtualMs;
                                 // When neither within_cycles nor within_ms is given, the step
                                 // times out right away, so the expectation is checked exactly
                                 // once; when both are given, both must have elapsed.
                                 bool timedOut = (!withinCycles.HasValue || waited >= withinCycles.Value) &&
-                                    (!withinMs.HasValue || wmsd >= withinMs.Value);
+                                    (!withinMs.HasValue || waitedMs >= withinMs.Value);
                                 if (timedOut) break;
                                 Advance(test, ctx);
                             }
