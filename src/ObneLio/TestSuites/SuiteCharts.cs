@@ -127,8 +127,7 @@ namespace ObneLio.TestSuites
                     Directory.CreateDirectory(Path.GetDirectoryName(svgPath));
                     // A BOM ahead of the XML declaration can keep some viewers from reading the
                     // SVG.
-                    var utf8 = new System.Text.UTF8Encoding(false); // no BOM in the XML
-                    File.WriteAllText(svgPath, svg, utf8);
+                    File.WriteAllText(svgPath, svg, new System.Text.UTF8Encoding(false));
                     files?.Add(svgPath);
                     charts[(string)t["id"]] = svg;
                 }
