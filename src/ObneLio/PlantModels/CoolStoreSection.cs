@@ -207,7 +207,7 @@ namespace ObneLio.PlantModels {
                 // with the default half size gives 0.5. Emit repeats the same formula for
                 // capacity_factor, so the two must change together.
                 double evapCap = 1.0 / (1 + _ice / Math.Max(1e-6, this["ice_half_kg"]));
-                double evapPsiEff = 0, iceHeat = 0;
+                double meltKw = 0, iceHeat = 0;
                 // While frost remains, the defrost heat melts it and the coil
                 // also draws heat from the passing air to do so.
                 if (defrost) {
@@ -216,7 +216,7 @@ namespace ObneLio.PlantModels {
                         // °C. With no flow it falls to 30 percent.
                         double dq = this["ua_evap_kw_k"] * Math.Max(0, mdotCp > 1e-9 ? tMix : _ta)
                                     * (mdotCp > 1e-9 ? 1 : 0.3);
-                        evapPsiEff = extraKw + dq;
+                        meltKw = extraKw + dq;
                         iceHeat = -dq;
                     } else iceHeat = 0.3 * extraKw;
                 }
@@ -270,7 +270,7 @@ namespace ObneLio.PlantModels {
 
                 // Frost: melted in the defrost cycle, gained where moist room
                 // air is pulled over the cold coil.
-                if (evapPsiEff > 0) _ice = Math.Max(0, _ice - evapPsiEff / LatentFusion * ddt);
+                if (meltKw > 0) _ice = Math.Max(0, _ice - meltKw / LatentFusion * ddt);
                 if (qcool > 0 && this["ice_gain_kg_per_kwh"] > 0) {
                     double xMix = d * X(tOut, rhOut) + (1 - d) * _xa;
                     double gain = Math.Min(1, xMix / Math.Max(1e-9, XSat(mdotCp > 1e-9 ? tMix : _ta)));
