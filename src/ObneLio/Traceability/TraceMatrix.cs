@@ -382,7 +382,7 @@ namespace ObneLio.Traceability
                 ["requirements_known_deviation"] = new JArray(ids(x => (string)x["status"] == "KNOWN DEVIATION")),
                 ["requirements_incomplete"] = new JArray(ids(x => (string)x["status"] == "INCOMPLETE")),
                 ["tests_without_requirements"] = new JArray(testInfos.Where(t => t.Requirements.Count == 0).Select(t => t.Id)),
-                ["unknown_refs"] = new JArray(testInfos.SelectMany(t => t.UnknownRefs.Select(u => (JObject)new JObject { ["test"] = t.Id, ["ref"] = u }))),
+                ["unknown_refs"] = new JArray(testInfos.SelectMany(t => t.UnknownRefs.Select(u => new JObject { ["test"] = t.Id, ["ref"] = u }))),
                 ["refs_to_sections_without_requirements"] = new JArray(nowhereRows),
                 ["refs_to_removed_requirements"] = new JArray(unknownRows)
             };
