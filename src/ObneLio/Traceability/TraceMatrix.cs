@@ -235,8 +235,8 @@ namespace ObneLio.Traceability
 
             // Requirement -> tests (direct, section), in suite order.
             var reqTests = allReqs.ToDictionary(r => r.Id, r => new List<KeyValuePair<TestInfo, string>>(), StringComparer.OrdinalIgnoreCase);
-            var unknownRows = new List<JObject>();
-            var nowhereRows = new List<JObject>();
+            var removedRefRows = new List<JObject>();
+            var emptySectionRefRows = new List<JObject>();
             foreach (TestInfo ti in testInfos)
             {
                 foreach (string rf in ti.Refs)
@@ -269,7 +269,7 @@ namespace ObneLio.Traceability
                     {
                         if (resolved.Count > 0)
                         {
-                            unknownRows.Add(new JObject { ["test"] = ti.Id, ["ref"] = rf, ["status"] = string.Join(",", resolved.Select(h => h.Status).Distinct()) });
+                            removedRefRows.Add(new JObject { ["test"] = ti.Id, ["ref"] = rf, ["status"] = string.Join(",", resolved.Select(h => h.Status).Distinct()) });
                             continue;
                         }
                         string sec = SectionOf(set2, rf);
@@ -277,7 +277,7 @@ namespace ObneLio.Traceability
                         // entry becomes the status shown for the reference.
                         if (sec != null && set2.Outline?[sec] != null)
                         {
-                            nowhereRows.Add(new JObject { ["test"] = ti.Id, ["ref"] = rf, ["status"] = (string)set2.Outline[sec] });
+                            emptySectionRefRows.Add(new JObject { ["test"] = ti.Id, ["ref"] = rf, ["status"] = (string)set2.Outline[sec] });
                             continue;
                         }
                         ti.UnknownRefs.Add(rf);
@@ -383,8 +383,8 @@ namespace ObneLio.Traceability
                 ["requirements_incomplete"] = new JArray(ids(x => (string)x["status"] == "INCOMPLETE")),
                 ["tests_without_requirements"] = new JArray(testInfos.Where(t => t.Requirements.Count == 0).Select(t => t.Id)),
                 ["unknown_refs"] = new JArray(testInfos.SelectMany(t => t.UnknownRefs.Select(u => new JObject { ["test"] = t.Id, ["ref"] = u }))),
-                ["refs_to_sections_without_requirements"] = new JArray(nowhereRows),
-                ["refs_to_removed_requirements"] = new JArray(unknownRows)
+                ["refs_to_sections_without_requirements"] = new JArray(emptySectionRefRows),
+                ["refs_to_removed_requirements"] = new JArray(removedRefRows)
             };
 
             // For example, 7 covered rows out of 9 give 77.8 percent, rounded to one decimal. An
@@ -419,7 +419,7 @@ namespace ObneLio.Traceability
                     ["tests"] = testInfos.Count,
                     ["tests_without_requirements"] = testInfos.Count(t => t.Requirements.Count == 0),
                     ["unknown_refs"] = testInfos.Sum(t => t.UnknownRefs.Count),
-                    ["refs_to_sections_without_requirements"] = nowhereRows.Count
+                    ["refs_to_sections_without_requirements"] = emptySectionRefRows.Count
                 },
                 ["gaps"] = gaps,
                 ["requirements"] = rows,
