@@ -512,8 +512,8 @@ namespace ObneLio.Traceability
                         case 2: v = x + up; break;
                         case 3: v = x + (left + up) / 2; break;
                         case 4:
-                            int pa = left + up - ul, pb = Math.Abs(pa - left), pbu = Math.Abs(pa - up), pc = Math.Abs(pa - ul);
-                            v = x + (pb <= pbu && pb <= pc ? left : pbu <= pc ? up : ul);
+                            int p = left + up - ul, pa = Math.Abs(p - left), pb = Math.Abs(p - up), pc = Math.Abs(p - ul);
+                            v = x + (pa <= pb && pa <= pc ? left : pb <= pc ? up : ul);
                             break;
                         default: v = x; break;
                     }
