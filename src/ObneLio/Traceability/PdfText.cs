@@ -900,10 +900,10 @@ namespace ObneLio.Traceability
         private static string Layout(List<Span> spans)
         {
             if (spans.Count == 0) return "";
-            var pages = spans.Where(s => s.Text.Trim().Length > 0 || s.Text == " ")
+            var ordered = spans.Where(s => s.Text.Trim().Length > 0 || s.Text == " ")
                              .OrderByDescending(s => s.Y).ThenBy(s => s.X).ToList();
             var lines = new List<List<Span>>();
-            foreach (var s in pages)
+            foreach (var s in ordered)
             {
                 var cur = lines.LastOrDefault();
                 if (cur != null && Math.Abs(cur[0].Y - s.Y) <= Math.Max(1, Math.Max(cur.Max(x => x.Size), s.Size) * 0.5)) cur.Add(s);
@@ -913,7 +913,7 @@ namespace ObneLio.Traceability
             double? prevY = null, prevSize = null;
             string prevFont = null;
             bool prevColumn = false;
-            double pageLeft = pages.Min(s => s.X);
+            double pageLeft = ordered.Min(s => s.X);
             foreach (var line in lines)
             {
                 var parts = line.OrderBy(s => s.X).ToList();
