@@ -266,8 +266,8 @@ namespace ObneLio.Traceability
                 var nonblank = Enumerable.Range(0, pg.Count).Where(i => pg[i].Value.Trim().Length > 0).ToList();
                 var headRows = new HashSet<int>(nonblank.Take(3).Concat(nonblank.Skip(Math.Max(0, nonblank.Count - 3))));
                 headPage.Add(headRows);
-                foreach (var idx in headRows.SelectMany(i => GapRx.Split(pg[i].Value.Trim())).Select(NormKey).Distinct())
-                    edgeCount[idx] = edgeCount.TryGetValue(idx, out var c) ? c + 1 : 1;
+                foreach (var key in headRows.SelectMany(i => GapRx.Split(pg[i].Value.Trim())).Select(NormKey).Distinct())
+                    edgeCount[key] = edgeCount.TryGetValue(key, out var c) ? c + 1 : 1;
             }
             // a cell repeated on at least 8% of pages and at least 3 times counts as running head/footer
             int minRepeat = Math.Max(3, (int)Math.Ceiling(pages.Count * 0.08));
