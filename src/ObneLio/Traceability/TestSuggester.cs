@@ -235,7 +235,7 @@ namespace ObneLio.Traceability
             List<Candidate> ranked = Rank(r, tags, written, maxCandidates, synonyms);
             // At most four tags to set and three to check, taken in ranking order, so the draft
             // stays reviewable.
-            var set1 = ranked.Where(c => c.Role == "stimulus" || c.Role == "parameter").Take(4).ToList();
+            var toSet = ranked.Where(c => c.Role == "stimulus" || c.Role == "parameter").Take(4).ToList();
             var chk = ranked.Where(c => c.Role == "check" || c.Role == "observe").Take(3).ToList();
 
             // Which fixture did this section's own tests use?
@@ -278,7 +278,7 @@ namespace ObneLio.Traceability
             var setVals = new JObject();
             // Null values are deliberate placeholders. Steps are not passed through Clean, so the
             // keys survive for the author to fill.
-            foreach (var c in set1) setVals[c.Tag.Name] = null;
+            foreach (var c in toSet) setVals[c.Tag.Name] = null;
             steps.Add(new JObject { ["name"] = "Stimulus: TODO (condition of the requirement)", ["set"] = setVals });
             steps.Add(new JObject { ["name"] = "Let the program react: TODO duration", ["wait_ms"] = "TODO" });
 
