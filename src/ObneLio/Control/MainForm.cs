@@ -2361,8 +2361,7 @@ namespace ObneLio.Control
         /// </summary>
         string ServerUrl()
         {
-            var state = HttpServerState.Read(Port);
-            return state?.Url ?? ("http://127.0.0.1:" + Port + "/mcp");
+            return HttpServerState.Read(Port)?.Url ?? ("http://127.0.0.1:" + Port + "/mcp");
         }
 
         /// <summary>
