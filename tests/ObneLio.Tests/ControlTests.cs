@@ -27,7 +27,7 @@ namespace ObneLio.Tests
                 using (ServerControl.Start(exe, port, "review")) { }
                 try
                 {
-                    for (int i = 0; i < 100 && !ServerControl.GetStatus(port).Listening; i++) Thread.Sleep(200);
+                    for (int i = 0; i < 100 && !ServerControl.GetStatus(port).Text.Contains(", listening on "); i++) Thread.Sleep(200);
                     var status = ServerControl.GetStatus(port);
                     Assert.True(status.Running && status.Listening, status.Text);
                     Assert.EndsWith("listening on http://127.0.0.1:" + port + "/mcp", status.Text);
